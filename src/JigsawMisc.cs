@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Empty placeholder class.
+/// </summary>
+public class JigsawMisc
+{
+}
