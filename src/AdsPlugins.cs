@@ -144,7 +144,7 @@ public class AdsPlugins:MonoBehaviour {
 	public static void Checkpoint (string checkpoint, Dictionary<string,string> parameters) {
     }
 	
-	public static void Checkpoint (string checkpoint, string[] parameters) {
+	public static void Checkpoint (string checkpoint, params string[] parameters) {
     }
 	
 	public static void Checkpoint (string checkpoint, string parameters="") {

@@ -386,6 +386,43 @@ public class Bundle
             LoadCovers();
         }
     }
+    /// <summary>
+    /// One row per category, except "default" and "Featured" as in LoadAllCovers. Returns the
+    /// number of collection covers laid out.
+    /// </summary>
+    public int CreateStore(GKSwipeBox verticalSwipeBox, Action<Collection> onTap)
+    {
+        bool create = verticalSwipeBox.transform.GetChildCount() == 0;
+        int count = 0, row = 0;
+        foreach (var category in categories)
+        {
+            if (category.name == "default" || category.name == "Featured") continue;
+            if (create) category.CreateCollectionsSwipebox(CreateRow(verticalSwipeBox, GameRefs.instance.categoryLabel, category.name, row++), onTap);
+            count += category.collections.Length;
+        }
+        if (!create) LoadAllCovers();
+        return count;
+    }
+    /// <summary>
+    /// Adds row number row to a vertical swipe box and returns its horizontal swipe box, made from
+    /// GameRefs' template, under a copy of label showing title. Rows are 2.9 units apart, and the
+    /// scroll limit grows so the row's bottom can rise above the status bar and banner room.
+    /// </summary>
+    public static GKSwipeBox CreateRow(GKSwipeBox verticalSwipeBox, GKText label, string title, int row)
+    {
+        float y = (1.9f - row * 2.9f) * Main.scale;
+        GKText text = GameKit.CopyFrom(verticalSwipeBox.CreateText("label"), label);
+        text.text = title;
+        text.transform.localPosition = new Vector3(-Main.swipeboxWidth / 2.0f * Main.scale, y + 1.2f * Main.scale);
+        Transform rowTransform = (GameObject.Instantiate(GameRefs.instance.horizontalSwipeBox) as GameObject).transform;
+        rowTransform.gameObject.SetActive(true);
+        rowTransform.parent = verticalSwipeBox.transform;
+        rowTransform.localPosition = new Vector3(0.0f, y);
+        GKSwipeBox swipeBox = rowTransform.GetComponentInChildren<GKSwipeBox>();
+        swipeBox.stickStep = 1.75f * Main.scale;
+        verticalSwipeBox.maximumPosition.y = Mathf.Max((row * 2.9f - 0.95f + (Main.statusBarVisible ? 0.2f : 0) + Main.bannerSize) * Main.scale - GKResolutionManager.height / 2, 0);
+        return swipeBox;
+    }
     public static void LoadCovers()
     {
         foreach (var bundle in Main.bundles)

@@ -55,6 +55,27 @@ public partial class BundlesWindow : GKWindow {
 		foreach (Collection c in collections) c.UnloadPreviews();
 	}
 	
+	/// <summary>
+	/// The first row offers "surprise me", the shapes and the store; below it every category of the
+	/// downloaded picture collections gets a row of their covers, which open CollectionWindow.
+	/// </summary>
+	void CreateCovers () {
+		GKSwipeBox row = Bundle.CreateRow(verticalSwipeBox, categoryLabel, string.Empty, 0);
+		row.CreateCustomCover(0, surprisemeTexture, null, o => BlindGame());
+		row.CreateCustomCover(1, GameRefs.instance.shapeDefaultImage, null, o => SwitchTo(shapeSelectWindow, Switch.Fade, argumentCopy));
+		row.CreateCustomCover(2, storeTexture, null, o => SwitchTo(storeWindow, Switch.Fade));
+		
+		collections = Main.imageCollections.ToArray();
+		List<string> names = new List<string>();
+		foreach (Collection c in collections) {
+			foreach (Category cat in c.categories) if (!names.Contains(cat.name)) names.Add(cat.name);
+		}
+		for (int i = 0; i < names.Count; i++) {
+			Category category = new Category { name = names[i], collections = Array.FindAll(collections, c => Array.Exists(c.categories, cat => cat.name == names[i])) };
+			category.CreateCollectionsSwipebox(Bundle.CreateRow(verticalSwipeBox, categoryLabel, category.name, i + 1), c => SwitchTo(collectionWindow, Switch.Fade, argumentCopy.Set(0, c)));
+		}
+	}
+	
 	void BlindGame () {
 		AdsPlugins.Checkpoint("blind game", string.Empty);
 		List<Collection> localCollections = new List<Collection>(32);

@@ -13,6 +13,9 @@ public static class GKBinding {
 	static string streamingAssetsPath;
 	static Dictionary<string,bool> androidJarFiles;
 
+	// How SetStatusBarHidden animates, passed as its int.
+	public enum Animation { Slide = 1 }
+
 	[DllImport("gkbinding")]
 	static extern void AttachThread();
 

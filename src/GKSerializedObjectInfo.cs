@@ -6,7 +6,6 @@
  * size, center and the flags unchanged.
  */
 using UnityEngine;
-using GameKit;
 
 [System.Serializable]
 public class GKObjectResolutionsInfo {

@@ -275,7 +275,7 @@ public class GKWindow : MonoBehaviour
         /// <summary>
         /// Keeps the given array itself, so later changes to that array show through this Argument.
         /// </summary>
-        public Argument(object[] args)
+        public Argument(params object[] args)
         {
             this.args = args;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using StoreKit;
 using UnityEngine;
 
 public static class GameMisc {
@@ -77,7 +76,7 @@ public static class GameMisc {
 		return img;
 	}
 	
-	public static void OnPreviewTap(this GKWindow window, Collection collection, int index, GKWindow.Argument arg) {
+	public static void OnPreviewTap(this GKWindow window, Collection collection, int index, GKWindow.Argument arg = null) {
 		if (arg == null) arg = window.argumentCopy;
 		
 		if (collection.isDownloaded) {

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Ge.Tools;
 
 public class GameUI : MonoBehaviour {
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
+using System.IO;
 
 public class Irc: IDisposable {
     public string user = "MyUserName";
@@ -142,13 +143,26 @@ public class Irc: IDisposable {
             });
         }
     }
+    TcpClient _client;
+    StreamReader _reader;
+    StreamWriter _writer;
     private void _Connect() {
+        _client = new TcpClient(host, port);
+        _reader = new StreamReader(_client.GetStream());
+        _writer = new StreamWriter(_client.GetStream());
+        _writer.AutoFlush = true;
+        connected = true;
     }
     private void _Disconnect() {
+        connected = false;
+        if (_client != null) {
+            _client.Close();
+        }
     }
     private string Read() {
-        return null;
+        return _reader.ReadLine();
     }
     private void Write(string s) {
+        _writer.Write(s + "\r\n");
     }
 }

@@ -401,7 +401,7 @@ public class Jigsaw : MonoBehaviour
 			piece.mainPiece=piece;
 
 			piece.tr=parentObject.transform;
-			piece.SetXYandAngle(piece.cx/100.0f, piece.cy/100.0f);
+			piece.SetXYandAngle(piece.cx/100.0f, piece.cy/100.0f, 0);
 
 			if(piece.opaqueData!=null && piece.opaqueData.Length>2) {
 				// The opaque data starts with two size bytes, then a bitmap of one bit per cell

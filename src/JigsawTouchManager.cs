@@ -1272,7 +1272,7 @@ public class JigsawTouchManager : GKTouchManager
             {
                 if(!p.isEdge && !p.onPanel)
                 {
-                    GameWindow.instance.gameUI.HidePiece(delay += 1f / Jigsaw.instance.pieces.Length, p);
+                    GameWindow.instance.gameUI.HidePiece(delay += 1f / Jigsaw.instance.pieces.Length, p, 1);
                 }
             }
             GKTweenExtension.Delay(this, delay, EnableAllTouches).Start();

@@ -54,6 +54,29 @@ public partial class ShapeSelectWindow : GKWindow
 		}
 	}
 
+    /// <summary>
+    /// One row per shape collection: its cover, which opens CollectionWindow, then once it is
+    /// downloaded each of its shapes cut from the default image, which OnPreviewTap takes.
+    /// </summary>
+    void CreateCovers()
+    {
+        int row = 0;
+        foreach (Collection c in Main.collections.Values)
+        {
+            if (c.id < 1 || !c.isShapesCollection) continue;
+            GKSwipeBox swipeBox = Bundle.CreateRow(verticalSwipeBox, categoryLabel, c.title, row++);
+            c.CreateCover(swipeBox, 0, OnCollectionTap);
+            int count = c.isDownloaded ? c.imagesCount : 0;
+            for (int i = 0; i < count; i++)
+            {
+                GKBase shape = c.CreateOverlay(swipeBox, 169, 128, i + 1, c, i + 1, new object[] { c, i }, OnPreviewTap, true);
+                shape.transform.localPosition = new Vector3(((i + 1) * 1.75F - Main.swipeboxWidth / 2) * Main.scale, 0);
+                ((Action<bool>)shape.userData)(true);
+            }
+            swipeBox.minimumPosition.x = Mathf.Min(-(count * 1.75F - Main.swipeboxWidth) * Main.scale, 0);
+        }
+    }
+
 	void OnCollectionTap(Collection collection)
 	{
         SwitchTo(collectionWindow, Switch.Fade, argumentCopy.Set(0, collection));
