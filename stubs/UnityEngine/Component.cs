@@ -9,7 +9,6 @@ public class Component : Object {
 	internal GameObject go;
 	public GameObject gameObject { get { return go; } }
 	public Transform transform { get { return go.transform; } }
-	public string tag { get { return go.tag; } set { go.tag = value; } }
 	public Renderer renderer { get { return GetComponent<Renderer>(); } }
 	public Collider collider { get { return GetComponent<Collider>(); } }
 	public Camera camera { get { return GetComponent<Camera>(); } }
@@ -18,12 +17,8 @@ public class Component : Object {
 	internal virtual void OnAdded() { }
 
 	public T GetComponent<T>() where T : Component { return go.GetComponent<T>(); }
-	public Component GetComponent(Type type) { return go.GetComponent(type); }
-	public Component GetComponent(string type) { return go.GetComponent(type); }
-	public T[] GetComponents<T>() where T : Component { return go.GetComponents<T>(); }
 	public T GetComponentInChildren<T>() where T : Component { return go.GetComponentInChildren<T>(); }
-	public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : Component { return go.GetComponentsInChildren<T>(includeInactive); }
-	public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) { go.SendMessage(methodName, value, options); }
+	public T[] GetComponentsInChildren<T>() where T : Component { return go.GetComponentsInChildren<T>(); }
 }
 
 public class Behaviour : Component {
@@ -37,12 +32,7 @@ public class Behaviour : Component {
 public class MonoBehaviour : Behaviour {
 	internal bool awoken, isOn, started;
 	public static void print(object message) { Debug.Log(message); }
-	public Coroutine StartCoroutine(IEnumerator routine) { return EngineHost.StartCoroutine(this, routine, null); }
-	public Coroutine StartCoroutine(string methodName, object value = null) {
-		return EngineHost.StartCoroutine(this, (IEnumerator)EngineHost.Call(this, methodName, value), methodName);
-	}
-	public void StopCoroutine(string methodName) { EngineHost.StopCoroutines(this, methodName); }
-	public void StopAllCoroutines() { EngineHost.StopCoroutines(this, null); }
+	public Coroutine StartCoroutine(IEnumerator routine) { return EngineHost.StartCoroutine(this, routine); }
 }
 
 public class YieldInstruction { }
@@ -55,7 +45,6 @@ public sealed class WaitForEndOfFrame : YieldInstruction { }
 // A started coroutine: its enumerator stack (nested IEnumerators run inside it) and what it waits for.
 public sealed class Coroutine : YieldInstruction {
 	internal MonoBehaviour owner;
-	internal string method;
 	internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
 	internal object wait;
 	internal int waitFrame;

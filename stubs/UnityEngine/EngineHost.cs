@@ -37,7 +37,7 @@ public static class EngineHost {
 				if (!b.started && Live(b)) {
 					more = true;
 					b.started = true;
-					if (Call(b, "Start") is IEnumerator e) StartCoroutine(b, e, null);
+					if (Call(b, "Start") is IEnumerator e) StartCoroutine(b, e);
 				}
 		}
 		var bs = Behaviours().FindAll(b => b.started);
@@ -122,7 +122,7 @@ public static class EngineHost {
 			b.isOn = on;
 			Call(b, on ? "OnEnable" : "OnDisable");
 		}
-		if (!act) StopCoroutines(b, null);
+		if (!act) StopCoroutines(b);
 	}
 	internal static void Walk(Transform t) {
 		foreach (var c in t.gameObject.components.ToArray()) if (c is MonoBehaviour b) Sync(b);
@@ -145,26 +145,26 @@ public static class EngineHost {
 			if (c is MonoBehaviour b) {
 				if (b.isOn) { b.isOn = false; Call(b, "OnDisable"); }
 				if (b.awoken) Call(b, "OnDestroy");
-				StopCoroutines(b, null);
+				StopCoroutines(b);
 			}
 			c.go.components.Remove(c);
 		}
 		o.destroyed = true;
 	}
 
-	internal static Coroutine StartCoroutine(MonoBehaviour b, IEnumerator routine, string method) {
+	internal static Coroutine StartCoroutine(MonoBehaviour b, IEnumerator routine) {
 		if (!b.go.activeInHierarchy) {
 			Debug.LogError("Coroutine couldn't be started because the game object '" + b.name + "' is inactive!");
 			return null;
 		}
-		var c = new Coroutine { owner = b, method = method };
+		var c = new Coroutine { owner = b };
 		c.stack.Push(routine);
 		routines.Add(c);
 		Step(c);
 		return c;
 	}
-	internal static void StopCoroutines(MonoBehaviour b, string method) {
-		foreach (var c in routines) if (c.owner == b && (method == null || c.method == method)) c.done = true;
+	internal static void StopCoroutines(MonoBehaviour b) {
+		foreach (var c in routines) if (c.owner == b) c.done = true;
 	}
 	static void Coroutines(bool endOfFrame) {
 		foreach (var c in routines.ToArray())

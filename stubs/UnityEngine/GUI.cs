@@ -70,7 +70,7 @@ public static class GUILayout {
 	const float Gap = 4, LineHeight = 20;
 	static readonly Stack<Group> stack = new Stack<Group>();
 	static Group g;
-	static Rect clip;
+	internal static Rect clip;
 
 	internal static void Area(Rect r, float pad, float top) {
 		clip = r;

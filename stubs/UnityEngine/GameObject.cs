@@ -11,12 +11,10 @@ public sealed class GameObject : Object {
 	public Transform transform { get; private set; }
 	public bool activeSelf { get; internal set; } = true;
 
-	public GameObject() : this("New Game Object") { }
-	public GameObject(string name, params Type[] components) {
+	public GameObject(string name) {
 		this.name = name;
 		Attach(transform = new Transform());
 		EngineHost.objects.Add(this);
-		foreach (var t in components) AddComponent(t);
 	}
 
 	internal void Attach(Component c) { c.go = this; components.Add(c); }
@@ -45,24 +43,19 @@ public sealed class GameObject : Object {
 		foreach (var c in components) if (type.IsInstanceOfType(c)) return c;
 		return null;
 	}
-	public Component GetComponent(string type) {
-		foreach (var c in components) if (c.GetType().Name == type) return c;
-		return null;
-	}
-	public T[] GetComponents<T>() where T : Component { return components.FindAll(c => c is T).ConvertAll(c => (T)c).ToArray(); }
 	public T GetComponentInChildren<T>() where T : Component { var a = GetComponentsInChildren<T>(); return a.Length > 0 ? a[0] : null; }
-	public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : Component {
+	// Only components on active objects, as Unity's default.
+	public T[] GetComponentsInChildren<T>() where T : Component {
 		var r = new List<T>();
-		Collect(transform, r, includeInactive);
+		Collect(transform, r);
 		return r.ToArray();
 	}
-	static void Collect<T>(Transform t, List<T> r, bool all) where T : Component {
-		if (!all && !t.gameObject.activeInHierarchy) return;
+	static void Collect<T>(Transform t, List<T> r) where T : Component {
+		if (!t.gameObject.activeInHierarchy) return;
 		foreach (var c in t.gameObject.components) if (c is T x) r.Add(x);
-		foreach (var ch in t.children) Collect(ch, r, all);
+		foreach (var ch in t.children) Collect(ch, r);
 	}
 
-	public void SendMessage(string methodName, SendMessageOptions options) { SendMessage(methodName, null, options); }
 	public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) {
 		bool found = false;
 		if (activeInHierarchy)

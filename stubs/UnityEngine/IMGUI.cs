@@ -45,10 +45,11 @@ internal static class IMGUI {
 	internal static void QueueKey(KeyCode key) { Queue(new Event { type = EventType.KeyDown, keyCode = key }); }
 	internal static void QueueText(string text) { foreach (var c in text) Queue(new Event { type = EventType.KeyDown, character = c }); }
 
-	// Records a drawn control: kind, rect as x,y from the bottom left (where a tap hits it) and
-	// size, opacity, then its text without rich-text tags, a line each.
+	// Records a drawn control not clipped away by its window: kind, rect as x,y from the bottom
+	// left (where a tap hits it) and size, opacity, then its text without rich-text tags, a line each.
 	internal static void Show(string kind, Rect r, string text) {
-		if (lines == null) return;
+		var c = GUILayout.clip;
+		if (lines == null || r.xMax <= c.x || r.x >= c.xMax || r.yMax <= c.y || r.y >= c.yMax) return;
 		lines.Add(string.Format("{0}{1} {2:0},{3:0} {4:0}x{5:0} {6:0.##}", indent, kind, r.x, Screen.height - r.yMax, r.width, r.height, GUI.color.a));
 		foreach (var l in Regex.Replace(text, "</?(b|i|size|color)(=[^>]*)?>", "").Split('\n'))
 			if (l.Length > 0) lines.Add(indent + "  " + l);

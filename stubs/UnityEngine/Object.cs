@@ -29,7 +29,6 @@ public class Object {
 	public static implicit operator bool(Object o) { return o != null; }
 
 	public static void Destroy(Object obj, float t = 0) { if ((object)obj != null) EngineHost.QueueDestroy(obj, t); }
-	public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) { if ((object)obj != null) EngineHost.DestroyNow(obj); }
 	// One scene is loaded for the whole run, so every object already survives.
 	public static void DontDestroyOnLoad(Object target) { }
 
@@ -47,12 +46,7 @@ public class Object {
 	public static Object[] FindSceneObjectsOfType(Type type) { return FindObjectsOfType(type); }
 	public static Object FindObjectOfType(Type type) { var a = FindObjectsOfType(type); return a.Length > 0 ? a[0] : null; }
 
-	public static Object Instantiate(Object original) { return Clone(original, null); }
-	public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) {
-		return Clone(original, t => { t.position = position; t.rotation = rotation; });
-	}
-
-	static Object Clone(Object original, Action<Transform> place) {
+	public static Object Instantiate(Object original) {
 		var go = original as GameObject ?? (original as Component)?.go;
 		if ((object)go == null) {
 			var o = (Object)original.MemberwiseClone();
@@ -63,10 +57,9 @@ public class Object {
 		var map = new Dictionary<Object, Object>();
 		var copy = CopyTree(go, map);
 		copy.name = go.name + "(Clone)";
-		// The copy has no parent and keeps the original's world pose unless told where to go.
+		// The copy has no parent and keeps the original's world pose.
 		Transform ct = copy.transform, ot = go.transform;
-		if (place != null) place(ct);
-		else { ct.position = ot.position; ct.rotation = ot.rotation; ct.localScale = ot.lossyScale; }
+		ct.position = ot.position; ct.rotation = ot.rotation; ct.localScale = ot.lossyScale;
 		foreach (var kv in map)
 			if (kv.Key is Component && !(kv.Key is Transform)) CopyFields(kv.Key, kv.Value, map);
 		EngineHost.Walk(copy.transform);
@@ -140,7 +133,6 @@ public class ScriptableObject : Object {
 		EngineHost.Call(s, "OnEnable");
 		return s;
 	}
-	public static ScriptableObject CreateInstance(string className) { return CreateInstance(EngineHost.FindType(className)); }
 	public static T CreateInstance<T>() where T : ScriptableObject { return (T)CreateInstance(typeof(T)); }
 }
 

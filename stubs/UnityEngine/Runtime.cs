@@ -14,7 +14,6 @@ public static class Time {
 	public static float deltaTime { get { return 1f / 60; } }
 	public static float time { get; private set; }
 	public static float realtimeSinceStartup { get { return (float)clock.Elapsed.TotalSeconds; } }
-	public static int frameCount { get { return EngineHost.frame; } }
 	public static int renderedFrameCount { get { return EngineHost.frame; } }
 	internal static void Advance(float dt) { time += dt; }
 }
@@ -47,7 +46,6 @@ public static class Input {
 	public static bool GetMouseButton(int button) { return button == 0 && mHeld; }
 	public static bool GetMouseButtonDown(int button) { return button == 0 && mDown; }
 	public static bool GetMouseButtonUp(int button) { return button == 0 && mUp; }
-	public static bool GetKey(KeyCode key) { return down.Contains(key); }
 	public static bool GetKeyDown(KeyCode key) { return down.Contains(key); }
 	public static bool GetKeyUp(KeyCode key) { return up.Contains(key); }
 
@@ -188,27 +186,19 @@ public static class PlayerPrefs {
 	public static void SetFloat(string key, float value) { Set(key, value); }
 	public static void SetString(string key, string value) { Set(key, value); }
 	public static bool HasKey(string key) { lock (prefs) return prefs.ContainsKey(key); }
-	public static void DeleteKey(string key) { lock (prefs) prefs.Remove(key); }
-	public static void DeleteAll() { lock (prefs) prefs.Clear(); }
 }
 
 public static class Debug {
 	static void Write(string kind, object message) { Console.WriteLine(kind + ": " + message); }
 	public static void Log(object message) { Write("Log", message); }
-	public static void Log(object message, Object context) { Write("Log", message); }
-	public static void LogWarning(object message) { Write("Warning", message); }
-	public static void LogWarning(object message, Object context) { Write("Warning", message); }
 	public static void LogError(object message) { Write("Error", message); }
-	public static void LogError(object message, Object context) { Write("Error", message); }
 	public static void LogException(Exception exception) { Write("Exception", exception.ToString().Replace("\r", "").Replace("\n", " | ")); }
-	public static void LogException(Exception exception, Object context) { LogException(exception); }
 }
 
 public static class Random {
 	static readonly object gate = new object();
 	static System.Random rng = new System.Random(0);
-	static int s;
-	public static int seed { get { return s; } set { lock (gate) { s = value; rng = new System.Random(value); } } }
+	public static int seed { set { lock (gate) rng = new System.Random(value); } }
 	// In [0, 1], both ends included.
 	public static float value { get { lock (gate) return (float)(rng.Next() / (double)(int.MaxValue - 1)); } }
 	public static int Range(int min, int max) { lock (gate) return max > min ? rng.Next(min, max) : min; }

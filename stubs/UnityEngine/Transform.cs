@@ -32,7 +32,6 @@ public sealed class Transform : Component, IEnumerable {
 
 	public Vector3 TransformPoint(Vector3 point) { return localToWorldMatrix.MultiplyPoint3x4(point); }
 	public Vector3 InverseTransformPoint(Vector3 point) { return worldToLocalMatrix.MultiplyPoint3x4(point); }
-	public Vector3 TransformDirection(Vector3 direction) { return rotation * direction; }
 
 	// `parent =` keeps the world pose, as in Unity.
 	public Transform parent { get { return p; } set { SetParent(value, true); } }
@@ -54,11 +53,8 @@ public sealed class Transform : Component, IEnumerable {
 		}
 		if (was != gameObject.activeInHierarchy) EngineHost.Walk(this);
 	}
-	public Transform root { get { return (object)p == null ? this : p.root; } }
 
-	public int childCount { get { return children.Count; } }
 	public int GetChildCount() { return children.Count; }
-	public Transform GetChild(int index) { return children[index]; }
 	public IEnumerator GetEnumerator() { for (int i = 0; i < children.Count; i++) yield return children[i]; }
 	public Transform Find(string name) {
 		Transform t = this;
