@@ -576,6 +576,7 @@ static class Player {
 	// One line per visible object: path, [x,y wxh] from the bottom left, opacity, and a GKText's text.
 	static void List() {
 		foreach (Transform t in Object.FindObjectsOfType(typeof(Transform))) {
+			if (Environment.GetEnvironmentVariable("DBG") != null && PathOf(t).Contains("games")) Console.WriteLine("DBG " + PathOf(t) + " r=" + (t.GetComponent<Renderer>() != null ? t.GetComponent<Renderer>().enabled.ToString() : "-") + " p=" + t.position + " v=" + (t.GetComponent<MeshFilter>() != null && t.GetComponent<MeshFilter>().sharedMesh != null ? t.GetComponent<MeshFilter>().sharedMesh.vertexCount : -1));
 			var v = ScreenRect(t, false);
 			if (v == null || v.Value.xMax < 0 || v.Value.yMax < 0 || v.Value.xMin > Screen.width || v.Value.yMin > Screen.height) continue;
 			var c = t.GetComponent<MeshFilter>().sharedMesh.colors32;
