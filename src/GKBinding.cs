@@ -14,7 +14,7 @@ public static class GKBinding {
 	static Dictionary<string,bool> androidJarFiles;
 
 	// How SetStatusBarHidden animates, passed as its int.
-	public enum Animation { Slide = 1 }
+	public static class Animation { public const int Slide = 1; }
 
 	[DllImport("gkbinding")]
 	static extern void AttachThread();

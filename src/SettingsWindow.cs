@@ -51,7 +51,7 @@ public class SettingsWindow : GKWindow
          };
         moreGamesButton.onTap += (sender, x, y) =>
         {
-            GKBinding.SetStatusBarHidden(true, (int)GKBinding.Animation.Slide);
+            GKBinding.SetStatusBarHidden(true, GKBinding.Animation.Slide);
             AdsPlugins.ShowMoreApps();
         };
         
@@ -61,7 +61,7 @@ public class SettingsWindow : GKWindow
             // that ends it.
             if (action == "FailToLoad" || action == "Dismiss" || action == "Close" || action == "Click")
             {
-                GKBinding.SetStatusBarHidden(false, (int)GKBinding.Animation.Slide);
+                GKBinding.SetStatusBarHidden(false, GKBinding.Animation.Slide);
             }
         };
     }
