@@ -201,7 +201,7 @@ static class Player {
 		gw.secondLoading = Base(t, "secondLoading", 0, 0, -1.6f);
 		gw.secondLoadingProgress = Spr(gw.secondLoading.transform, "secondLoadingProgress", 0, 0, 400, 30, false, 0, Mat());
 
-		var ab = Base(t, "abandon", 0, 0, -2);
+		var ab = Base(t, "abandon", 0, 0, -3);
 		Txt(ab.transform, "question", 0, 0.6f, "Abandon this puzzle?");
 		var yn = Row(ab.transform, -0.3f, true, "yesButton", "noButton");
 		Label(yn, "Yes", "No");
@@ -223,7 +223,8 @@ static class Player {
 		Label(b, "Photo", "Next shape", "Start", "Next image");
 		ui.exitNewButton = Spr(ui.newGameTopSide, "exitNewButton", -W + 0.5f, H - 0.5f);
 		ui.newGamePiecesCount = Txt(ui.newGameTopSide, "newGamePiecesCount", 0, H - 0.5f);
-		ui.pauseMenu = Base(u, "pauseMenu", 0, 0, -0.1f);
+		// The pause menu, the music player and the abandon question sit before the pause fade (z -2.5).
+		ui.pauseMenu = Base(u, "pauseMenu", 0, 0, -2.5f);
 		b = Row(ui.pauseMenu.transform, 0, true, "menuButton", "restartButton", "removeButton");
 		ui.menuButton = b[0]; ui.restartButton = b[1]; ui.removeButton = b[2];
 		Label(b, "Menu", "Restart", "Abandon");
@@ -243,7 +244,7 @@ static class Player {
 		tm.text = Txt(tm.timer.transform, "text", -0.6f, 0);
 		tm.piecesText = Txt(tm.timer.transform, "piecesText", 0.6f, 0);
 
-		var mp = gr.musicPlayer = ui.musicPlayer = Add<MusicPlayer>(u, "MusicPlayer");
+		var mp = gr.musicPlayer = ui.musicPlayer = Add<MusicPlayer>(Go(u, "music", 0, 0, -2.5f).transform, "MusicPlayer");
 		b = Row(mp.transform, H - 1.3f, true, "prevButton", "playButton", "pauseButton", "nextButton", "getMoreMusicButton");
 		mp.prevButton = b[0]; mp.playButton = b[1]; mp.pauseButton = b[2]; mp.nextButton = b[3]; mp.getMoreMusicButton = b[4];
 		mp.titleText = Txt(mp.transform, "titleText", 0, H - 0.7f);
@@ -576,7 +577,6 @@ static class Player {
 	// One line per visible object: path, [x,y wxh] from the bottom left, opacity, and a GKText's text.
 	static void List() {
 		foreach (Transform t in Object.FindObjectsOfType(typeof(Transform))) {
-			if (Environment.GetEnvironmentVariable("DBG") != null && PathOf(t).Contains("games")) Console.WriteLine("DBG " + PathOf(t) + " r=" + (t.GetComponent<Renderer>() != null ? t.GetComponent<Renderer>().enabled.ToString() : "-") + " p=" + t.position + " v=" + (t.GetComponent<MeshFilter>() != null && t.GetComponent<MeshFilter>().sharedMesh != null ? t.GetComponent<MeshFilter>().sharedMesh.vertexCount : -1));
 			var v = ScreenRect(t, false);
 			if (v == null || v.Value.xMax < 0 || v.Value.yMax < 0 || v.Value.xMin > Screen.width || v.Value.yMin > Screen.height) continue;
 			var c = t.GetComponent<MeshFilter>().sharedMesh.colors32;

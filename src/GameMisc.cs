@@ -139,7 +139,7 @@ public static class GameMisc {
 			}
 		}
 		
-		for (int i = collection.imagesCount / 2 * 2; i < collection.imagesCount; i++) {
+		for (int i = collection.imagesCount < 5 ? collection.imagesCount : collection.imagesCount / 2 * 2; i < collection.imagesCount; i++) {
 			list.Add(new KeyValuePair<Collection, int>(collection, i));
 		}
 		
