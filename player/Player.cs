@@ -212,7 +212,8 @@ static class Player {
 		ui.gameWindow = gw; ui.jigsaw = jig; ui.abandon = ab;
 		ui.pauseButton = Spr(u, "pauseButton", W - 0.5f, H - 0.5f);
 		ui.playButton = Spr(u, "playButton", W - 0.5f, H - 0.5f);
-		ui.infoButton = Spr(u, "infoButton", W - 1.3f, H - 0.5f);
+		// Before the pause fade (z -2.5), so it can be tapped while paused.
+		ui.infoButton = Spr(u, "infoButton", W - 1.3f, H - 0.5f, 64, 64, true, -2.6f);
 		ui.helpersButton = Spr(u, "helpersButton", W - 0.5f, -H + 0.5f);
 		var ng = ui.newGameUI = Base(u, "newGameUI");
 		ui.newGameBottomSide = Go(ng.transform, "bottom").transform;

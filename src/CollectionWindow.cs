@@ -32,6 +32,7 @@ public class CollectionWindow : GKWindow {
 		resetButton.onTap += (a, b, c) => {
 			GameRefs.instance.musicPlayer.RemoveCollection(collection);
 			collection.isDownloaded = false;
+			Bundle.UpdateDownloadedCollections();
 			InitButtons();
 		};
 		

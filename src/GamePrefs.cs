@@ -173,7 +173,7 @@ public class GamePrefs {
 		var imageIndex = PlayerPrefs.GetInt("current-collection-shape-image-index", 0);
 		var collectionShape = Main.shapeCollections[collectionIndex];
 		
-		while (imageIndex > collectionShape.imagesCount) {
+		while (imageIndex >= collectionShape.imagesCount) {
 			imageIndex = 0;
 			collectionIndex = (collectionIndex + 1) % Main.shapeCollections.Count;
 			collectionShape = Main.shapeCollections[collectionIndex];

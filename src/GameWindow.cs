@@ -274,7 +274,7 @@ public class GameWindow : GKWindow
 	IEnumerator Load (string maskPath)
 	{
 		// Hide next shape button
-		if (imageCollection != null && imageCollection.ShapeExists(savedGame.imageIndex)) {
+		if (imageCollection != null && imageCollection.ShapeExists(savedGame.imageIndex - 1)) {
 			gameUI.nextShapeButton.UpdateOpacityRecursively(0);
 			gameUI.nextShapeButton.gameObject.SetActive(false);
 		}

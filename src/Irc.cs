@@ -117,6 +117,7 @@ public class Irc: IDisposable {
             }
         } catch (Exception e) {
             UnityEngine.Debug.Log(e);
+            started = success = false;
             OnMessage("<color=#" + colorError + ">Disconnected</color>");
             if (onDisconnect != null) {
                 onDisconnect();

@@ -67,6 +67,11 @@ public class MainWindow : GKWindow
             SwitchTo(GameRefs.instance.gameWindow, Switch.Fade, argumentCopy.Set(0, savedGame).Set(1, true));
         };
 
+        myPuzzlesButton.onTap += (sender_, x, y) =>
+        {
+            SwitchTo(bundlesWindow, Switch.Fade);
+        };
+
         morePuzzlesButton.onTap += (sender_, x, y) =>
         {
             SwitchTo(storeWindow, Switch.Fade);

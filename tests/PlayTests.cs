@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+// J9-J13: playing a puzzle, and the rules of joining, placing, turning and tweens under them.
+public class PlayTests
+{
+	const string Start = "wait 1; tap MainWindow/newPuzzleButton; wait 2; {0}tap GameWindow/GameUI/newGameUI/bottom/startGameButton; wait 5; ";
+	const string Board = "GameWindow/Jigsaw/board/", Tray = "GameWindow/horizontalPanel/panel/", Help = "GameWindow/GameUI/helper/";
+
+	// The rect [x, y, w, h] of the object at path in each `screen` listing where it was seen.
+	static List<float[]> Rects(string output, string path)
+	{
+		return output.Split('\n').Where(l => l.StartsWith(path + " [")).Select(l => l.Substring(path.Length + 2).Split(']')[0].Split(' ', ',', 'x')
+			.Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray()).ToList();
+	}
+
+	static Vector2 Centre(float[] r) { return new Vector2(r[0] + r[2] / 2, r[1] + r[3] / 2); }
+
+	[Fact]
+	public void J9DroppedPieceJoinsItsNeighbourAndMagnetPlacesTheGroup()
+	{
+		string output = PlayerSession.Run(string.Format(Start, "") +
+			"drag " + Tray + "swipebox/0 300,450 0.5; drag " + Tray + "swipebox/1 500,300 0.5; wait 0.5; drag " + Board + "1 150,404; wait 1; screen; " +
+			"drag " + Board + "1 732,404; wait 1; screen; drag " + Board + "0 313,558; wait 1; screen");
+		List<float[]> p0 = Rects(output, Board + "0"), p1 = Rects(output, Board + "1");
+		// Put on the wrong side it stays loose and the timer stays hidden; beside piece 0 it snaps to (432, -34) px.
+		Assert.True((Centre(p1[0]) - Centre(p0[0]) - new Vector2(432, -34)).magnitude > 300);
+		Assert.Null(PlayerSession.Shown(output.Substring(0, output.IndexOf(Board + "1 [")), "GameWindow/GameUI/JigsawTimer/timer/piecesText"));
+		Assert.True((Centre(p1[1]) - Centre(p0[1]) - new Vector2(432, -34)).magnitude < 2);
+		Assert.EndsWith("\"0/4\"", PlayerSession.Shown(output.Substring(0, output.LastIndexOf(Board + "imageBackground [")), "GameWindow/GameUI/JigsawTimer/timer/piecesText"));
+		// Near piece 0's home (its cx, cy scaled to the screen) the magnet places the whole group.
+		Assert.True((Centre(p0[2]) - new Vector2(313, 558)).magnitude < 2);
+		Assert.True((Centre(p1[2]) - Centre(p0[2]) - new Vector2(432, -34)).magnitude < 2);
+		Assert.EndsWith("\"2/4\"", PlayerSession.Shown(output, "GameWindow/GameUI/JigsawTimer/timer/piecesText"));
+		Assert.Matches("\"00:1[0-9]\"$", PlayerSession.Shown(output, "GameWindow/GameUI/JigsawTimer/timer/text"));
+	}
+
+	[Fact]
+	public void J10DoubleTapAndTwoFingersTurnAPiece()
+	{
+		string turn = "down 0 517,438; wait 0.2; down 1 {0}; wait 0.2; move 1 {1}; wait 0.2; up 1 {1}; up 0 517,438; wait 0.5; screen; ";
+		string output = PlayerSession.Run(string.Format(Start, "") + "drag " + Tray + "swipebox/0 500,450 0.5; wait 0.5; " +
+			"tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
+			"tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
+			string.Format(turn, "517,238", "717,438") + string.Format(turn, "150,438", "517,700"));
+		var sizes = Rects(output, Board + "0").Select(r => r[2] + "x" + r[3]).ToArray();
+		// A quarter turn without autorotate, back upright with it; a second finger on the tray's blocker
+		// turns nothing, one on the board turns the held piece by the fingers' angle (-90).
+		Assert.Equal(new[] { "350x536", "536x350", "536x350", "350x536" }, sizes);
+	}
+
+	[Fact]
+	public void J11TrayGivesTakesSwitchesScrollsAndShowsEdges()
+	{
+		const string V = "GameWindow/verticalPanel/panel/swipebox/";
+		string output = PlayerSession.Run(string.Format(Start, "tap GameWindow/GameUI/newGameUI/bottom/nextShapeButton; wait 2; ") +
+			"screen; tap " + Tray + "switchButton; wait 1.5; screen; drag 825,550 825,150 0.5; wait 1.5; screen; " +
+			"drag " + V + "1 400,400 0.5; wait 1; screen; drag " + Board + "1 825,450 0.5; wait 1; screen; " +
+			"tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "edgesButton; wait 1.5; screen");
+		// 3x3: the middle piece 4 stays off the tray while only edges are shown.
+		Assert.Equal(8, output.Split('\n').Count(l => l.StartsWith(Tray + "swipebox/")));
+		Assert.Equal(1, Rects(output, Tray + "switchButton").Count);
+		var p0 = Rects(output, V + "0");
+		// A drag along the tray that began on a piece scrolls the tray and leaves the piece on it.
+		Assert.Equal(p0[0][1] - 175, p0[1][1], 0);
+		var p1 = Rects(output, V + "1");
+		Assert.Equal(3, p1.Count);
+		Assert.Single(Rects(output, Board + "1"));
+		Assert.Single(Rects(output, V + "4"));
+	}
+
+	[Fact]
+	public void J12PinchTripleTapSliderAndPanMoveTheBoardUntilLocked()
+	{
+		string tap3 = "tap 512,500; tap 512,500; tap 512,500; wait 1.5; screen; ";
+		string pinch = "down 0 400,500; wait 0.1; down 1 600,500; wait 0.1; move 1 800,500; wait 0.2; up 1 800,500; up 0 400,500; wait 1; ";
+		string output = PlayerSession.Run(string.Format(Start, "") + tap3 + "tap " + Tray + "arrowButton; wait 1.5; screen; " + tap3 +
+			"drag GameWindow/GameUI/zoomRuller/zoomControl 50,254; wait 1.5; screen; drag 512,500 712,600; wait 1.5; screen; " + pinch + "screen; " +
+			"tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "lockButton; wait 0.5; " + pinch + tap3 + "drag 512,500 712,600; wait 1.5; screen");
+		var b = Rects(output, Board + "imageBackground");
+		// The tray's fitted zoom ignores a triple tap; closed, it goes back to 0.5 (466 px wide).
+		Assert.Equal(927, b[0][2], 0);
+		Assert.Equal(466, b[1][2], 0);
+		Assert.True(b[2][2] > 700);
+		Assert.True(b[3][2] < b[2][2] * 0.8f);
+		Assert.Equal(b[3][2], b[4][2], 0);
+		Assert.True(b[4][0] - b[3][0] > 100 && b[4][1] - b[3][1] > 50);
+		Assert.True(b[5][2] > b[4][2] * 1.5f);
+		Assert.Equal(b[5], b[6]);
+		Assert.Equal(b[5], b[7]);
+		Assert.Equal(6, Rects(output, "GameWindow/GameUI/zoomRuller/zoomControl").Count);
+	}
+
+	[Fact]
+	public void J13HelpersChangePlayAndPersist()
+	{
+		string data = PlayerSession.NewData();
+		string output = PlayerSession.Run(string.Format(Start, "") + "tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "autorotateAllButton; " +
+			"tap " + Help + "maskButton; tap " + Help + "previewButton; wait 1; screen; tap " + Help + "previewButton; wait 1; screen", data);
+		// With both the mask and the image preview off the image under the board is not drawn.
+		Assert.Single(Rects(output, Board + "image"));
+		string prefs = File.ReadAllText(Path.Combine(data, "PlayerPrefs.txt"));
+		Assert.Contains("helper-autorotate-all\t0", prefs);
+		Assert.Contains("helper-mask\t0", prefs);
+		Assert.Contains("helper-preview\t1", prefs);
+		output = PlayerSession.Run(string.Format(Start, "") + "screen; tap GameWindow/GameUI/helpersButton; wait 0.5; screen; tap " + Help + "autorotateAllButton; wait 2; screen", data);
+		Assert.NotNull(PlayerSession.Shown(output, Help + "maskButton/off"));
+		var tray = Enumerable.Range(0, 4).Select(i => Rects(output, Tray + "swipebox/" + i)).ToArray();
+		// Scattered at random angles, then all turned upright (84 wide on the tray) by autorotate all.
+		Assert.Contains(tray, r => r[0][2] != 84);
+		Assert.All(tray, r => Assert.Equal(84, r[2][2], 0));
+	}
+}

@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+// J17-J19, J22: the store, purchases, downloads and the music player; and the paid and downloaded
+// states and GKResources loaders they rest on. Covers sit at fixed spots of the 1024x768 screen.
+public class StoreTests
+{
+	const string Store = "wait 2; tap MainWindow/morePuzzlesButton; wait 1; ";
+	const string Masterpieces = "tap 337,603; wait 1; ", Animals = "tap 512,603; wait 1; ", Music = "tap 687,603; wait 1; ";
+	const string FirstCollection = "tap 162,521; wait 1; ", Close = "tap AlertWindow/window/buttons/leftButton; wait 1; ";
+	const string Download = "tap CollectionWindow/buttons/downloadButton; ";
+
+	// The texts that a path showed, one per `screen` that listed it, in order.
+	static string[] Texts(string output, string path)
+	{
+		return output.Split('\n').Where(l => l.StartsWith(path + " [")).Select(l => l.Substring(l.IndexOf('"') + 1).TrimEnd('"')).ToArray();
+	}
+
+	static int Count(string output, string path)
+	{
+		return output.Split('\n').Count(l => l.StartsWith(path + " ["));
+	}
+
+	// A data folder whose cached server content is the served one, changed by edit.
+	static string DataWithContent(Func<string, string> edit)
+	{
+		string data = PlayerSession.NewData(), dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).FullName;
+		while (!Directory.Exists(Path.Combine(dir, "stubs/server"))) dir = Path.GetDirectoryName(dir);
+		Directory.CreateDirectory(Path.Combine(data, "cache"));
+		File.WriteAllText(Path.Combine(data, "cache/app_1.json"), edit(File.ReadAllText(Path.Combine(dir, "stubs/server/app_1.json"))));
+		return data;
+	}
+
+	[Fact]
+	public void StoreShowsBundlesThenABundleThenItsCollections()
+	{
+		string o = PlayerSession.Run(Store + "screen; " + Masterpieces + "screen; " + FirstCollection + "screen; key escape; wait 1; key escape; wait 1; " + Animals + "screen; " + FirstCollection + "screen");
+		Assert.Equal(4, Count(o, "StoreWindow/verticalSwipeBox/horizontalSwipeBox(Clone)/swipebox/image"));
+		Assert.Equal(new[] { "Masterpieces", "Animals" }, Texts(o, "BundleWindow/titleText"));
+		Assert.Equal(new[] { "Paintings of the old masters, in one bundle.", "Animals of the wild." }, Texts(o, "BundleWindow/description/descriptionText"));
+		Assert.Equal(new[] { "1.99" }, Texts(o, "BundleWindow/unlockButton/priceText"));
+		Assert.Equal(new[] { "Fine Art", "Animals" }, Texts(o, "BundleWindow/verticalSwipeBox/label"));
+		Assert.Equal(new[] { "Old Masters", "Wild Animals" }, Texts(o, "CollectionWindow/title"));
+		Assert.Equal(new[] { "Famous paintings.", "Lions, zebras and elephants." }, Texts(o, "CollectionWindow/description"));
+		Assert.Equal(2, Count(o, "CollectionWindow/coverWrapper/image"));
+		Assert.Equal(new[] { "Purchase 0.99" }, Texts(o, "CollectionWindow/buttons/buyButton/buyText"));
+		Assert.Equal(new[] { "Download" }, Texts(o, "CollectionWindow/buttons/downloadButton/label"));
+		Assert.Equal(new[] { 1, 1, 1 }, new[] { 0, 1, 2 }.Select(i => Count(o, "CollectionWindow/swipebox/preview-31-" + i)));
+		Assert.Equal(3, Count(o, "CollectionWindow/swipebox/preview-41-0") + Count(o, "CollectionWindow/swipebox/preview-41-1") + Count(o, "CollectionWindow/swipebox/preview-41-2"));
+	}
+
+	[Fact]
+	public void BuyingUnlockingAndUpgradingFailUnpaidAndUnlockNothing()
+	{
+		// A second, premium collection in the paid bundle offers the upgrade.
+		string data = DataWithContent(json => json.Replace("\"inapp_purchase_id\": \"collection_paid\"", "\"inapp_purchase_id\": \"collection_paid\"}, {\"id\": 32, \"type\": \"jigsaw_collection\", \"changed\": \"1700000000\", \"title\": \"More Masters\", \"category\": [\"Art\"], \"images_count\": \"0\", \"paid_content\": \"2\", \"load_on_demand\": \"1\""));
+		string o = PlayerSession.Run(Store + Masterpieces + "tap BundleWindow/unlockButton; screen; wait 1; screen; " + Close + FirstCollection + "tap CollectionWindow/buttons/buyButton; wait 1; screen; " + Close
+			+ "key escape; wait 1; tap 337,521; wait 1; tap CollectionWindow/buttons/upgradeButton; wait 1; screen; " + Close + "screen", data);
+		Assert.Equal("Connecting...", Texts(o, "AlertWindow/progress/progressText")[0]);
+		string bundleFailed = "The purchase of bundle_paid failed: this store takes no payments.";
+		Assert.Equal(new[] { bundleFailed, "The purchase of collection_paid failed: this store takes no payments.", bundleFailed }, Texts(o, "AlertWindow/window/message").Skip(1));
+		Assert.Equal(new[] { "Failed!", "Failed!", "Failed!" }, Texts(o, "AlertWindow/window/title").Skip(1));
+		Assert.Equal(new[] { "1.99", "1.99" }, Texts(o, "CollectionWindow/buttons/upgradeButton/unlockText"));
+		Assert.Equal(new[] { "bundle_paid", "collection_paid", "bundle_paid" }, o.Split('\n').Where(l => l.StartsWith("Log: GoogleIAB: purchase ")).Select(l => l.Substring(25)));
+		Assert.Equal(3, Count(o, "BundleWindow/unlockButton") + Count(o, "CollectionWindow/buttons/buyButton"));
+		Assert.DoesNotContain("paid\t1", File.ReadAllText(Path.Combine(data, "PlayerPrefs.txt")));
+	}
+
+	[Fact]
+	public void FreeCollectionDownloadsBecomesPlayableAndResetRemovesIt()
+	{
+		string data = PlayerSession.NewData(), dir = Path.Combine(data, "cache/data/41");
+		string o = PlayerSession.Run(Store + Animals + FirstCollection + Download + "screen; wait 1; screen; tap CollectionWindow/swipebox/preview-41-1; wait 2; "
+			+ "tap GameWindow/GameUI/newGameUI/bottom/startGameButton; wait 1; tap GameWindow/GameUI/pauseButton; wait 1", data);
+		Assert.Matches("^[0-9]+%$", Texts(o, "CollectionWindow/buttons/downloadProgress/downloadText").Single());
+		Assert.Equal(new[] { "Reset" }, Texts(o, "CollectionWindow/buttons/resetButton/label"));
+		Assert.True(File.Exists(Path.Combine(dir, "app_41.json")) && File.Exists(Path.Combine(dir, "images/3.jpg")));
+		Assert.Empty(Directory.GetFiles(Path.Combine(data, "cache/gkres"), "*.zip"));
+		Assert.Contains("41.2|", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(data, "files/prefs-savedgames"))));
+
+		o = PlayerSession.Run(Store + Animals + FirstCollection + "screen; tap CollectionWindow/buttons/resetButton; wait 1; screen", data);
+		Assert.Equal(new[] { "Reset" }, Texts(o, "CollectionWindow/buttons/resetButton/label"));
+		Assert.Equal(new[] { "Download" }, Texts(o, "CollectionWindow/buttons/downloadButton/label"));
+		Assert.False(Directory.Exists(dir));
+	}
+
+	[Fact]
+	public void DownloadWithTheServerDownOffersTheDownloadAgain()
+	{
+		string data = DataWithContent(json => json.Replace("127.0.0.1:8765", "127.0.0.1:9"));
+		string o = PlayerSession.Run(Store + Animals + FirstCollection + Download + "wait 1; screen", data);
+		Assert.Contains("DOWNLOAD ERROR", o);
+		Assert.Equal(new[] { "Download" }, Texts(o, "CollectionWindow/buttons/downloadButton/label"));
+		Assert.False(Directory.Exists(Path.Combine(data, "cache/data/41")));
+	}
+
+	[Fact]
+	public void MusicPlayerWalksTheDownloadedTracks()
+	{
+		const string P = "GameWindow/GameUI/music/MusicPlayer/";
+		string o = PlayerSession.Run(Store + Music + FirstCollection + Download + "wait 1; key escape; wait 1; key escape; wait 1; key escape; wait 1; tap MainWindow/newPuzzleButton; wait 2; "
+			+ "tap GameWindow/GameUI/newGameUI/bottom/startGameButton; wait 1; tap GameWindow/GameUI/pauseButton; wait 1; screen; tap " + P + "nextButton; wait 1; screen; "
+			+ "tap " + P + "prevButton; wait 1; tap " + P + "prevButton; wait 1; screen; tap " + P + "pauseButton; wait 0.5; screen; tap " + P + "playButton; wait 0.5; screen; tap " + P + "getMoreMusicButton; wait 1; screen");
+		Assert.Equal(new[] { "1/3 Morning Breeze", "2/3 Quiet River", "3/3 Evening Calm", "3/3 Evening Calm", "3/3 Evening Calm" },
+			Texts(o, P + "titleText").Select(t => t.Replace("%c808080", "").Replace("%cffffff", "").Trim()));
+		Assert.Matches("GKBinding: playing /.*/cache/data/51/music/3.mp3", o);
+		Assert.Equal(1, Count(o, P + "playButton"));
+		Assert.Equal(4, Count(o, P + "pauseButton"));
+		Assert.Equal(new[] { "Music" }, Texts(o, "BundleWindow/titleText"));
+	}
+}
