@@ -586,7 +586,7 @@ static class Player {
 			Console.WriteLine(string.Format(inv, "{0} [{1:0},{2:0} {3:0}x{4:0}] a={5:0.##}{6}", PathOf(t), v.Value.x, v.Value.y, v.Value.width, v.Value.height,
 				c.Length > 0 ? c[0].a / 255f : g != null ? g.opacity * g.alpha : 1, x != null ? " \"" + x.text + "\"" : ""));
 		}
-		foreach (var s in (string[])typeof(Camera).Assembly.GetType("UnityEngine.IMGUI").GetMethod("ScreenLines").Invoke(null, null)) Console.WriteLine(s);
+		foreach (var s in IMGUI.ScreenLines()) Console.WriteLine(s);
 		Console.Out.Flush();
 	}
 }

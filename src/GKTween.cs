@@ -12,11 +12,15 @@ public static class GKTween {
   // easeOutQuad is the default.
   public enum Ease { easeOutQuad, linear, easeOutElastic }
 
-  static List<Base> tweens = new List<Base>();
+  static List<Base> tweens = new List<Base>(), handed = new List<Base>();
   static Runner runner;
+  static System.Threading.Thread main;
 
   class Runner : MonoBehaviour {
     void Update() {
+      // Tweens started on another thread (a socket or worker callback) join here.
+      main = System.Threading.Thread.CurrentThread;
+      lock (handed) { tweens.AddRange(handed); handed.Clear(); }
       // Tweens started during this pass wait for the next frame; stopped ones leave the list after it.
       for (int i = 0, n = tweens.Count; i < n; i++) {
         var t = tweens[i];
@@ -136,6 +140,7 @@ public static class GKTween {
       running = true;
       if (listed) return;
       listed = true;
+      if (main != null && System.Threading.Thread.CurrentThread != main) { lock (handed) handed.Add(this); return; }
       tweens.Add(this);
       if (!runner) {
         var go = new GameObject("GKTween");

@@ -180,10 +180,10 @@ public class GameWindow : GKWindow
 			gameEnd.gameObject.SetActive(false);
 			
 			// A fresh saved game with the same picture and shape replaces the current one; the
-			// restart then goes through Enter() with the "restart" marker.
+			// restart then goes through Enter() with the "restart" marker, and the start button
+			// adds it to the saved games (PlayButtonPressed).
 			SavedGame sg = new SavedGame(savedGame.imageNid, savedGame.imageIndex, savedGame.maskNid, savedGame.maskIndex, 0);
 			sg.Create();
-			SavedGames.Add(sg);
 			
 			argument = new Argument(sg, "restart");
 			
@@ -273,11 +273,10 @@ public class GameWindow : GKWindow
 	
 	IEnumerator Load (string maskPath)
 	{
-		// Hide next shape button
-		if (imageCollection != null && imageCollection.ShapeExists(savedGame.imageIndex - 1)) {
-			gameUI.nextShapeButton.UpdateOpacityRecursively(0);
-			gameUI.nextShapeButton.gameObject.SetActive(false);
-		}
+		// Hide next shape button for a picture with its own shape, show it otherwise
+		bool ownShape = imageCollection != null && imageCollection.ShapeExists(savedGame.imageIndex - 1);
+		gameUI.nextShapeButton.UpdateOpacityRecursively(ownShape ? 0 : 1);
+		gameUI.nextShapeButton.gameObject.SetActive(!ownShape);
 		
 		gameUI.newGameUI.transform.localPosition = new Vector3(0, Main.statusBarVisible ? (Main.scale * 0.2f) : 0);
 		gameUI.newGameBottomSide.transform.localPosition = Vector3.zero;

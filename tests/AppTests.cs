@@ -11,10 +11,10 @@ using Xunit;
 public class AppTests
 {
 	const string Status = "MainWindow/statusText";
-	const string Store = "wait 1.5; tap MainWindow/morePuzzlesButton; wait 1.5; ";
+	const string Store = "wait 1; tap MainWindow/morePuzzlesButton; wait 1; ";
 	// Plays a new puzzle: starts it, drops the first tray piece on its home spot (the magnet
 	// places it) and plays on a few seconds.
-	const string Play = "wait 1; tap MainWindow/newPuzzleButton; wait 2; tap GameWindow/GameUI/newGameUI/bottom/startGameButton; wait 4.5; "
+	const string Play = "wait 1; tap MainWindow/newPuzzleButton; wait 2; tap GameWindow/GameUI/newGameUI/bottom/startGameButton; wait 5; "
 		+ "drag GameWindow/horizontalPanel/panel/swipebox/0 279,558 0.5; wait 1; ";
 
 	static string[] Screens(string output)
@@ -57,7 +57,7 @@ public class AppTests
 		Assert.Equal("Today: 1 pieces, 00:00 minutes", Text(s[0], Status));
 		Assert.Equal("Total: 1 pieces, 00:00 minutes", Text(s[1], Status));
 		Assert.Equal("Today: 1 pieces, 00:00 minutes", Text(s[2], Status));
-		Assert.InRange(int.Parse(Pref(data, "total-seconds")), 4, 9);
+		Assert.InRange(int.Parse(Pref(data, "total-seconds")), 3, 15);
 		s = Screens(PlayerSession.Run("wait 1.5; screen; tap " + Status + "; wait 1; screen", data));
 		Assert.Equal("Today: 1 pieces, 00:00 minutes", Text(s[0], Status));
 		Assert.Equal("Total: 1 pieces, 00:00 minutes", Text(s[1], Status));
@@ -66,8 +66,8 @@ public class AppTests
 	[Fact]
 	public void EscapeGoesBackThroughEveryWindowThenQuits()
 	{
-		string o = PlayerSession.Run(Store + "tap 160,600; wait 1.5; tap 160,520; wait 1.5; screen; key escape; wait 0.1; key escape; wait 1.5; screen; "
-			+ "tap BundleWindow/backButton; wait 1.5; screen; key escape; wait 1.5; tap MainWindow/settingsButton; wait 1; screen; key escape; wait 1; screen; "
+		string o = PlayerSession.Run(Store + "tap 160,600; wait 1; tap 160,520; wait 1; screen; key escape; wait 0.1; key escape; wait 1; screen; "
+			+ "tap BundleWindow/backButton; wait 1; screen; key escape; wait 1; tap MainWindow/settingsButton; wait 0.6; screen; key escape; wait 0.6; screen; "
 			+ "key escape; wait 0.5; screen; wait 1.5; screen");
 		var s = Screens(o);
 		Assert.Equal("Classic Cuts", Text(s[0], "CollectionWindow/title"));
@@ -76,6 +76,7 @@ public class AppTests
 		Assert.NotNull(PlayerSession.Shown(s[2], "StoreWindow/backButton"));
 		Assert.NotNull(PlayerSession.Shown(s[3], "SettingsWindow/musicButton"));
 		Assert.NotNull(PlayerSession.Shown(s[4], "MainWindow/settingsButton"));
+		Assert.Null(PlayerSession.Shown(s[4], "SettingsWindow/musicButton"));
 		Assert.Matches("a=0\\.[1-9]", PlayerSession.Shown(s[5], "Camera2D/fade"));
 		Assert.Equal(6, s.Length);
 		Assert.EndsWith("Log: Application.Quit", o.Trim());

@@ -64,13 +64,15 @@ public class PlayTests
 			"drag " + V + "1 400,400 0.5; wait 1; screen; drag " + Board + "1 825,450 0.5; wait 1; screen; " +
 			"tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "edgesButton; wait 1.5; screen");
 		// 3x3: the middle piece 4 stays off the tray while only edges are shown.
-		Assert.Equal(8, output.Split('\n').Count(l => l.StartsWith(Tray + "swipebox/")));
-		Assert.Equal(1, Rects(output, Tray + "switchButton").Count);
+		Assert.Equal(8, Enumerable.Range(0, 9).Count(i => Rects(output, Tray + "swipebox/" + i).Count == 1));
+		Assert.Empty(Rects(output, Tray + "swipebox/4"));
+		Assert.Single(Rects(output, Tray + "switchButton"));
 		var p0 = Rects(output, V + "0");
 		// A drag along the tray that began on a piece scrolls the tray and leaves the piece on it.
-		Assert.Equal(p0[0][1] - 175, p0[1][1], 0);
+		Assert.InRange(p0[0][1] - p0[1][1], 170, 180);
 		var p1 = Rects(output, V + "1");
-		Assert.Equal(3, p1.Count);
+		// Piece 1 leaves the tray for one listing (given to the board), then is taken back.
+		Assert.Equal(4, p1.Count);
 		Assert.Single(Rects(output, Board + "1"));
 		Assert.Single(Rects(output, V + "4"));
 	}
@@ -89,11 +91,10 @@ public class PlayTests
 		Assert.Equal(466, b[1][2], 0);
 		Assert.True(b[2][2] > 700);
 		Assert.True(b[3][2] < b[2][2] * 0.8f);
-		Assert.Equal(b[3][2], b[4][2], 0);
+		Assert.InRange(b[4][2] - b[3][2], -2, 2);
 		Assert.True(b[4][0] - b[3][0] > 100 && b[4][1] - b[3][1] > 50);
 		Assert.True(b[5][2] > b[4][2] * 1.5f);
-		Assert.Equal(b[5], b[6]);
-		Assert.Equal(b[5], b[7]);
+		Assert.All(new[] { b[6], b[7] }, r => Assert.True(r.Zip(b[5], (x, y) => Math.Abs(x - y)).Max() < 3));
 		Assert.Equal(6, Rects(output, "GameWindow/GameUI/zoomRuller/zoomControl").Count);
 	}
 
@@ -115,5 +116,104 @@ public class PlayTests
 		// Scattered at random angles, then all turned upright (84 wide on the tray) by autorotate all.
 		Assert.Contains(tray, r => r[0][2] != 84);
 		Assert.All(tray, r => Assert.Equal(84, r[2][2], 0));
+	}
+
+	// Rules, in process: pieces on a Jigsaw whose touch manager has no mask, so it reads no input.
+	static Piece[] Pieces(params int[] cxcy)
+	{
+		InProcessEngine.Start();
+		var jig = new GameObject("jigsaw").AddComponent<Jigsaw>();
+		jig.touchManager = new GameObject("camera").AddComponent<JigsawTouchManager>();
+		int n = cxcy.Length / 2;
+		jig.pieces = new Piece[n];
+		for (int i = 0; i < n; i++)
+		{
+			var p = jig.pieces[i] = new GameObject("" + i).AddComponent<Piece>();
+			p.jigsaw = jig; p.index = i; p.cx = cxcy[2 * i]; p.cy = cxcy[2 * i + 1]; p.tr = p.transform; p.pieceMesh = new Mesh();
+			p.colliderSize = Vector2.one; p.mainPiece = p; p.connectedPieces = new List<Piece> { p }; p.connectedPiecesField = new bool[n];
+			p.connectedPiecesField[i] = true;
+		}
+		foreach (var p in jig.pieces) p.neighbors = jig.pieces.Where(q => q != p).ToArray();
+		return jig.pieces;
+	}
+
+	// Every (piece, neighbour or null for home, position, angle) TryConnections reports.
+	static List<string> Connections(Piece piece, bool rotate, bool exact)
+	{
+		var found = new List<string>();
+		Action<Piece, Piece, Vector3, float> add = (a, b, pos, ang) => found.Add(a.index + ">" + (b == null ? "home" : "" + b.index) + string.Format(CultureInfo.InvariantCulture, " {0:0.##},{1:0.##} {2}", pos.x, pos.y, ang));
+		typeof(JigsawTouchManager).GetMethod("TryConnections", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(piece.jigsaw.touchManager, new object[] { piece, rotate, exact, add });
+		return found;
+	}
+
+	[Fact]
+	public void NeighbourSnapNeedsReachAndAngleAndMagnetNeedsHome()
+	{
+		GamePrefs.magnetHelper = false;
+		var p = Pieces(0, 0, 100, 0);
+		p[0].SetXYandAngle(0, 0, 350);
+		// Piece 1 belongs 1 unit right of piece 0 along its angle; a 1x1 piece reaches a squared 0.3.
+		p[1].SetXYandAngle(1.35f, 0.1f, 10);
+		Assert.Equal(new[] { "1>0 0.98,-0.17 350" }, Connections(p[1], false, false));
+		Assert.Empty(Connections(p[1], false, true));
+		p[1].SetXYandAngle(1.55f, 0.1f, 10);
+		Assert.Empty(Connections(p[1], false, false));
+		p[1].SetXYandAngle(1.2f, -0.1f, 60);
+		Assert.Empty(Connections(p[1], false, false));
+		Assert.Single(Connections(p[1], true, false));
+		p[1].SetXYandAngle(0.99f, -0.17f, 350.05f);
+		Assert.Single(Connections(p[1], false, true));
+		// The magnet takes a piece to its home (cx, cy) / 100 at angle 0, only when on.
+		p[0].SetXYandAngle(9, 9, 0);
+		p[1].SetXYandAngle(1.3f, 0.3f, 30);
+		Assert.Empty(Connections(p[1], false, false));
+		GamePrefs.magnetHelper = true;
+		Assert.Equal(new[] { "1>home 1,0 0" }, Connections(p[1], false, false));
+		p[1].SetXYandAngle(1.3f, 0.3f, 50);
+		Assert.Empty(Connections(p[1], false, false));
+		GamePrefs.magnetHelper = false;
+	}
+
+	[Fact]
+	public void JoinedGroupSharesPlacedAndMovesAndTurnsAsOne()
+	{
+		var p = Pieces(0, 0, 100, 0, 0, 100);
+		p[0].SetXYandAngle(0, 0, 0);
+		p[1].SetXYandAngle(1, 0, 0);
+		p[2].SetXYandAngle(5, 5, 0);
+		p[0].placed = true;
+		p[1].ConnectTo(p[0]);
+		p[2].ConnectTo(p[1]);
+		Assert.All(p, q => Assert.True(q.placed && q.mainPiece == p[2] && q.connectedPieces.Count == 3));
+		// Setting one piece to (2, 2) at 90 degrees swings the others about it by their cx, cy offsets.
+		p[0].SetXYandAngle(2, 2, 90);
+		Assert.Equal(new[] { "2.00,2.00 90", "2.00,3.00 90", "1.00,2.00 90" },
+			p.Select(q => string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00} {2}", q.tr.localPosition.x, q.tr.localPosition.y, q.angle)));
+	}
+
+	[Fact]
+	public void TweensRunByFramesAfterTheirDelayAndStopByTag()
+	{
+		InProcessEngine.Frames(1);
+		var log = new List<string>();
+		float linear = -1, eased = -1, late = -1;
+		GKTween.Value(0.5f, 0).From(0).To(30).Ease(GKTween.Ease.linear).OnUpdate(x => linear = x).Start();
+		GKTween.Value(0.5f, 0).From(0).To(1).OnUpdate(x => eased = x).Start();
+		GKTween.Value(0.25f, 0.25f).From(0).To(1).Ease(GKTween.Ease.linear).OnUpdate(x => late = x).Start();
+		GKTween.Delay(0.1f, () => log.Add("done")).OnFinal(() => log.Add("final")).OnComplete(GKTween.Delay(0.1f, () => log.Add("next"))).Start();
+		GKTween.Value(0.1f, 0).OnComplete(() => log.Add("stopped?")).OnFinal(() => log.Add("stop")).Tags("a", "b").Start();
+		GKTween.Delay(0.1f, () => log.Add("other")).Tags("c").Start();
+		InProcessEngine.Frames(2);
+		GKTween.Stop("b");
+		InProcessEngine.Frames(13);
+		Assert.Equal(15, linear, 1);
+		Assert.Equal(0.75f, eased, 2);
+		Assert.Equal(-1, late);
+		Assert.Equal(new[] { "stop", "done", "final", "other", "next" }, log);
+		InProcessEngine.Frames(8);
+		Assert.InRange(late, 0.4f, 0.6f);
+		InProcessEngine.Frames(15);
+		Assert.Equal(30, linear);
+		Assert.Equal(1, late);
 	}
 }

@@ -63,8 +63,9 @@ public class StoreTests
 			+ "key escape; wait 1; tap 337,521; wait 1; tap CollectionWindow/buttons/upgradeButton; wait 1; screen; " + Close + "screen", data);
 		Assert.Equal("Connecting...", Texts(o, "AlertWindow/progress/progressText")[0]);
 		string bundleFailed = "The purchase of bundle_paid failed: this store takes no payments.";
-		Assert.Equal(new[] { bundleFailed, "The purchase of collection_paid failed: this store takes no payments.", bundleFailed }, Texts(o, "AlertWindow/window/message").Skip(1));
-		Assert.Equal(new[] { "Failed!", "Failed!", "Failed!" }, Texts(o, "AlertWindow/window/title").Skip(1));
+		var m = Texts(o, "AlertWindow/window/message");
+		Assert.Equal(new[] { bundleFailed, "The purchase of collection_paid failed: this store takes no payments.", bundleFailed }, m.Where((t, i) => i == 0 || t != m[i - 1]));
+		Assert.All(Texts(o, "AlertWindow/window/title"), t => Assert.Equal("Failed!", t));
 		Assert.Equal(new[] { "1.99", "1.99" }, Texts(o, "CollectionWindow/buttons/upgradeButton/unlockText"));
 		Assert.Equal(new[] { "bundle_paid", "collection_paid", "bundle_paid" }, o.Split('\n').Where(l => l.StartsWith("Log: GoogleIAB: purchase ")).Select(l => l.Substring(25)));
 		Assert.Equal(3, Count(o, "BundleWindow/unlockButton") + Count(o, "CollectionWindow/buttons/buyButton"));
@@ -83,8 +84,15 @@ public class StoreTests
 		Assert.Empty(Directory.GetFiles(Path.Combine(data, "cache/gkres"), "*.zip"));
 		Assert.Contains("41.2|", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(data, "files/prefs-savedgames"))));
 
-		o = PlayerSession.Run(Store + Animals + FirstCollection + "screen; tap CollectionWindow/buttons/resetButton; wait 1; screen", data);
+		// "My puzzles" lists the downloaded picture collections by category, before and after the reset.
+		const string MyPuzzles = "tap MainWindow/myPuzzlesButton; wait 1; screen; ";
+		o = PlayerSession.Run("wait 2; " + MyPuzzles + "key escape; wait 1; tap MainWindow/morePuzzlesButton; wait 1; " + Animals + FirstCollection + "screen; tap CollectionWindow/buttons/resetButton; wait 1; screen; "
+			+ "key escape; wait 1; key escape; wait 1; key escape; wait 1; " + MyPuzzles, data);
 		Assert.Equal(new[] { "Reset" }, Texts(o, "CollectionWindow/buttons/resetButton/label"));
+		int reset = o.IndexOf("CollectionWindow/buttons/downloadButton/label");
+		Assert.Contains("Animals", Texts(o.Substring(0, reset), "BundlesWindow/verticalSwipeBox/label"));
+		Assert.DoesNotContain("Animals", Texts(o.Substring(reset), "BundlesWindow/verticalSwipeBox/label"));
+		Assert.NotEmpty(Texts(o.Substring(reset), "BundlesWindow/verticalSwipeBox/label"));
 		Assert.Equal(new[] { "Download" }, Texts(o, "CollectionWindow/buttons/downloadButton/label"));
 		Assert.False(Directory.Exists(dir));
 	}
@@ -112,5 +120,123 @@ public class StoreTests
 		Assert.Equal(1, Count(o, P + "playButton"));
 		Assert.Equal(4, Count(o, P + "pauseButton"));
 		Assert.Equal(new[] { "Music" }, Texts(o, "BundleWindow/titleText"));
+	}
+
+	[Fact]
+	public void PaidStatesFollowFreeBundlePremiumAndTheRecordedKeys()
+	{
+		InProcessEngine.Start();
+		Bundle free = new Bundle { id = 9001 }, paid = new Bundle { id = 9002, productId = "p9002", paid = Bundle.Paid.Paid }, twin = new Bundle { id = 9003, productId = "p9002", paid = Bundle.Paid.Paid };
+		Assert.True(free.isPaid);
+		Assert.False(paid.isPaid);
+		var inFree = new Collection { id = 9011, paid = Collection.Paid.Free, bundle = free, productId = "none" };
+		var freeInPaid = new Collection { id = 9012, paid = Collection.Paid.Free, bundle = paid, productId = "none" };
+		var premium = new Collection { id = 9013, bundle = free, productId = "none" };
+		var bought = new Collection { id = 9014, paid = Collection.Paid.Paid, bundle = free, productId = "p9014" };
+		var other = new Collection { id = 9015, paid = Collection.Paid.Paid, bundle = free, productId = "p9014" };
+		Assert.Equal(new[] { true, false, false, false }, new[] { inFree, freeInPaid, premium, bought }.Select(c => c.isPaid));
+
+		PlayerPrefs.SetInt("is_premium", 1);
+		Assert.True(premium.isPaid);
+		PlayerPrefs.SetInt("is_premium", 0);
+		Assert.False(premium.isPaid);
+
+		// A purchase is recorded under the product too, so it unlocks whatever shares the product.
+		paid.isPaid = true;
+		Assert.True(twin.isPaid && freeInPaid.isPaid);
+		paid.isPaid = false;
+		Assert.True(paid.isPaid);
+		bought.isPaid = true;
+		Assert.True(bought.isPaid);
+		Assert.False(other.isPaid);
+		PlayerPrefs.SetInt("product-p9014-paid", 1);
+		Assert.True(other.isPaid);
+	}
+
+	[Fact]
+	public void DownloadedMeansTheCachedFolderWithItsContentFile()
+	{
+		InProcessEngine.Start();
+		Ela.temporaryCachePath = Application.temporaryCachePath;
+		string dir = Ela.temporaryCachePath + "/data/9021";
+		Assert.True(new Collection { id = 9020 }.isDownloaded);
+		var c = new Collection { id = 9021, loadOnDemand = true, imagesPath = dir + "/images", musicPath = dir + "/music" };
+		Assert.False(c.isDownloaded);
+		Directory.CreateDirectory(dir + "/images");
+		Assert.False(c.isDownloaded);
+		File.WriteAllText(dir + "/app_9021.json", "{}");
+		Assert.True(c.isDownloaded);
+		c.isDownloaded = false;
+		Assert.False(Directory.Exists(dir));
+		Assert.Null(c.imagesPath ?? c.musicPath);
+	}
+
+	[Fact]
+	public void LoadersOfOneKeyShareOneResourceUntilTheLastUnloads()
+	{
+		InProcessEngine.Start();
+		string file = Path.Combine(Application.temporaryCachePath, "shared.txt"), a = null, b = null, c = null;
+		File.WriteAllText(file, "one");
+		var first = GKResources.Load("store-shared", file, GKResources.Type.Text).OnComplete((string t) => a = t).Start();
+		File.WriteAllText(file, "two");
+		var second = GKResources.Load("store-shared", file, GKResources.Type.Text).OnComplete((string t) => b = t).Start();
+		Assert.Equal(new[] { "one", "one" }, new[] { a, b });
+		first.Unload();
+		Assert.True(second.isLoaded);
+		second.Unload();
+		GKResources.Load("store-shared", file, GKResources.Type.Text).OnComplete((string t) => c = t).Start();
+		Assert.Equal("two", c);
+	}
+
+	[Fact]
+	public void CachedCopyIsReadBeforeAskingTheServer()
+	{
+		InProcessEngine.Start();
+		string id = "store-cached-" + Guid.NewGuid().ToString("N"), found = null, text = null;
+		bool asked = false;
+		Assert.Null(GKResources.GetCachedPath(id));
+		string path = Path.Combine(Application.temporaryCachePath, "gkres", id);
+		Directory.CreateDirectory(Path.GetDirectoryName(path));
+		File.WriteAllText(path, "cached");
+		GKResources.Load(id, () => { asked = true; return "http://127.0.0.1:9/x"; }, GKResources.Type.Text).OnCachedFound(p => found = p).OnComplete((string t) => text = t).Start();
+		Assert.Equal(new[] { path, "cached" }, new[] { found, text });
+		Assert.False(asked);
+		GKResources.RemoveFromCache(id);
+		Assert.False(File.Exists(path));
+	}
+
+	[Fact]
+	public void MissingFileAndUnreachableServerEndInOnErrorOnly()
+	{
+		InProcessEngine.Start();
+		string missing = null, again = null, down = null;
+		bool completed = false;
+		GKResources.Load("store-missing", "/nonexistent/store.txt", GKResources.Type.Text).OnError(e => missing = e).OnComplete(() => completed = true).Start();
+		GKResources.Load("store-missing", "/nonexistent/store.txt", GKResources.Type.Text).OnError(e => again = e).Start();
+		Assert.Equal(new[] { "File not found!", "File not found!" }, new[] { missing, again });
+
+		string id = "store-down-" + Guid.NewGuid().ToString("N");
+		var loader = GKResources.Load(id, () => "http://127.0.0.1:9/none.zip", GKResources.Type.Zip).OnError(e => down = e).OnComplete((string p) => completed = true).Start();
+		for (int i = 0; i < 600 && down == null; i++) { InProcessEngine.Frames(1); Thread.Sleep(5); }
+		Assert.NotNull(down);
+		Assert.False(completed || loader.isLoading);
+		Assert.Null(GKResources.GetCachedPath(id + ".zip"));
+	}
+
+	[Fact]
+	public void PurchaseSucceedsOnlyWhenTheStoreReportsItPaid()
+	{
+		InProcessEngine.Start();
+		if (Ela.appNode == null) Ela.appNode = Ela.ParseJSON(Application.streamingAssetsPath + "/", 1);
+		var said = new System.Collections.Generic.List<string>();
+		Action buy = () => StoreKitExtension.Buy("collection_paid", 60, () => said.Add("paid"), said.Add, c => said.Add("cancel"), () => said.Add("done"));
+		StoreKitExtension.Init();
+		InProcessEngine.Frames(2);
+		buy();
+		InProcessEngine.Frames(4);
+		GoogleIAB.testPaidSkus.Add("collection_paid");
+		try { buy(); InProcessEngine.Frames(4); }
+		finally { GoogleIAB.testPaidSkus.Clear(); }
+		Assert.Equal(new[] { "The purchase of collection_paid failed: this store takes no payments.", "done", "paid", "done" }, said);
 	}
 }

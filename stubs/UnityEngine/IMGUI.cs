@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 
 namespace UnityEngine {
 
-internal static class IMGUI {
+public static class IMGUI {
 	static readonly Queue<Event> queue = new Queue<Event>();
 	static string[] shown = new string[0];
 	static List<string> lines;
