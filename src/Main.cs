@@ -114,6 +114,7 @@ public class Main : MonoBehaviour
 			Main.collections = collections;
 			Main.bundles = bundles;
 			Main.defaultBundle = defaultBundle;
+			Bundle.UpdateDownloadedCollections();
 			
 			if (Main.onUpdate != null) Main.onUpdate();
 		}).Start();
