@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static PlayerSession;
 
 // J1-J4, J20, J21: launch, statistics, quit and back, content update, alerts, settings; and the
 // rules they rest on: the windows' shared history and the statistics kept in PlayerPrefs.
@@ -20,17 +21,6 @@ public class AppTests
 	static string[] Screens(string output)
 	{
 		return output.Split(new[] { "background/image [" }, StringSplitOptions.None).Skip(1).ToArray();
-	}
-
-	static string Text(string screen, string path)
-	{
-		string line = PlayerSession.Shown(screen, path);
-		return line == null ? null : line.Substring(line.IndexOf('"')).Trim('"', '\r');
-	}
-
-	static int Count(string screen, string path)
-	{
-		return screen.Split('\n').Count(l => l.StartsWith(path + " ["));
 	}
 
 	static string Pref(string data, string key)

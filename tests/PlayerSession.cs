@@ -38,4 +38,17 @@ static class PlayerSession
 	{
 		return output.Split('\n').LastOrDefault(l => l.StartsWith(path + " ["));
 	}
+
+	/// <summary>The quoted text of the object at this path, the last one printed; null if none.</summary>
+	public static string Text(string output, string path)
+	{
+		string line = Shown(output, path);
+		return line == null ? null : line.Substring(line.IndexOf('"')).Trim('"', '\r');
+	}
+
+	/// <summary>How many `screen` lines show the object at this path.</summary>
+	public static int Count(string output, string path)
+	{
+		return output.Split('\n').Count(l => l.StartsWith(path + " ["));
+	}
 }

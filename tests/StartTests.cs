@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using Xunit;
+using static PlayerSession;
 
 // J5-J8: starting a puzzle (new, chosen, from the chooser, resumed), and the rules they rest on:
 // GamePrefs' picture and shape choice, Prefs on the file backend, the saved games list.
@@ -19,12 +20,6 @@ public class StartTests
 	static string[] Screens(string output)
 	{
 		return System.Text.RegularExpressions.Regex.Split(output, "\n(?=background/image \\[|GameWindow/Jigsaw/board/imageBackground \\[)");
-	}
-
-	static string Text(string screen, string path)
-	{
-		string line = PlayerSession.Shown(screen, path);
-		return line == null ? null : line.Substring(line.IndexOf('"')).Trim('"', '\r');
 	}
 
 	static SavedGame[] Saved(string data)

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using UnityEngine;
 using Xunit;
+using static PlayerSession;
 
 // J17-J19, J22: the store, purchases, downloads and the music player; and the paid and downloaded
 // states and GKResources loaders they rest on. Covers sit at fixed spots of the 1024x768 screen.
@@ -19,11 +20,6 @@ public class StoreTests
 	static string[] Texts(string output, string path)
 	{
 		return output.Split('\n').Where(l => l.StartsWith(path + " [")).Select(l => l.Substring(l.IndexOf('"') + 1).TrimEnd('"')).ToArray();
-	}
-
-	static int Count(string output, string path)
-	{
-		return output.Split('\n').Count(l => l.StartsWith(path + " ["));
 	}
 
 	// A data folder whose cached server content is the served one, changed by edit.
