@@ -212,8 +212,8 @@ static class Player {
 		ui.gameWindow = gw; ui.jigsaw = jig; ui.abandon = ab;
 		ui.pauseButton = Spr(u, "pauseButton", W - 0.5f, H - 0.5f);
 		ui.playButton = Spr(u, "playButton", W - 0.5f, H - 0.5f);
-		// Before the pause fade (z -2.5), so it can be tapped while paused.
-		ui.infoButton = Spr(u, "infoButton", W - 1.3f, H - 0.5f, 64, 64, true, -2.6f);
+		// At the z of the other game buttons, behind the pause fade (z -2.5): no part of the pause menu.
+		ui.infoButton = Spr(u, "infoButton", W - 1.3f, H - 0.5f);
 		ui.helpersButton = Spr(u, "helpersButton", W - 0.5f, -H + 0.5f);
 		var ng = ui.newGameUI = Base(u, "newGameUI");
 		ui.newGameBottomSide = Go(ng.transform, "bottom").transform;
@@ -263,9 +263,11 @@ static class Player {
 		var bc = ge.buttons.gameObject.AddComponent<BoxCollider>();
 		bc.size = new Vector3(2 * W, 2 * H, 0);
 		bc.center = new Vector3(0, 0, 0.05f);
-		b = Row(ge.buttons.transform, -H + 0.6f, true, "menuButton", "replayButton", "gridButton", "abandonButton", "saveButton", "facebookButton", "twitterButton", "emailButton");
-		ge.menuButton = b[0]; ge.replayButton = b[1]; ge.gridButton = b[2]; ge.abandonButton = b[3];
-		ge.saveButton = b[4]; ge.facebookButton = b[5]; ge.twitterButton = b[6]; ge.emailButton = b[7];
+		// The share buttons, which GameEnd.Show hides, in a row of their own so the others stay on screen.
+		b = Row(ge.buttons.transform, -H + 0.6f, true, "menuButton", "replayButton", "gridButton", "abandonButton", "saveButton");
+		ge.menuButton = b[0]; ge.replayButton = b[1]; ge.gridButton = b[2]; ge.abandonButton = b[3]; ge.saveButton = b[4];
+		b = Row(ge.buttons.transform, -H + 2.2f, true, "facebookButton", "twitterButton", "emailButton");
+		ge.facebookButton = b[0]; ge.twitterButton = b[1]; ge.emailButton = b[2];
 		b = Row(ge.buttons.transform, -H + 1.4f, false, "iconARA", "iconAR", "iconE", "iconM", "iconP");
 		ge.iconARA = b[0]; ge.iconAR = b[1]; ge.iconE = b[2]; ge.iconM = b[3]; ge.iconP = b[4];
 		ge.yourTime = Txt(ge.buttons.transform, "yourTime", -2, 0.6f);

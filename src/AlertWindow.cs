@@ -215,9 +215,15 @@ public class AlertWindow : MonoBehaviour
             }).Start();
         }
         
-        // The window grows to 2x while fading out but is never deactivated here; the next Show
-        // resets its scale and opacity.
+        // The window grows to 2x while fading out and is deactivated when the fade ends, unless
+        // it was shown again meanwhile; the next Show resets its scale and opacity.
         window.transform.Scale(0.4F, 0).To(2, 2).Ease(disappearCurve).Start();
-        window.OpacityTo(0, 0.4F, 0).IncludeChildren.Start();
+        window.OpacityTo(0, 0.4F, 0).IncludeChildren.OnComplete(() =>
+        {
+            if (!visible)
+            {
+                window.gameObject.SetActive(false);
+            }
+        }).Start();
     }
 }

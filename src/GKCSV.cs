@@ -100,6 +100,8 @@ public class GKCSV {
 				s[j++] = c;
 			}
 			else if (!quoted && c == ',' || quoted && c == '"') {
+				// An unquoted field leaves its comma for ParseLines, as a quoted one does.
+				if (!quoted) index--;
 				while (j > 0 && s[j-1] == ' ') j--;
 				int k = 0;
 				while (k < j && s[k] == ' ') k++;

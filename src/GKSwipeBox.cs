@@ -311,28 +311,28 @@ public class GKSwipeBox : GKBox
                 targetPosition += dragInertion*Time.deltaTime;
             else dragInertion = Vector3.zero;
             
-            // Snapping starts only after coasting has nearly stopped, and snaps from the drawn
-            // position, not the target. With stickStep 100 and position 149 the target becomes
-            // 100; at 151 it becomes 200, then clamped to bounds.
+            // Snapping starts only after coasting has nearly stopped, and snaps from the target, so
+            // a target set one step away stays. With stickStep 100 and target 149 the target
+            // becomes 100; at 151 it becomes 200, then clamped to bounds.
             if(stick && stickStep > 0 && Mathf.Abs(dragInertion.x) + Mathf.Abs(dragInertion.y) <= 0.5f)
             {
                 if(swipeSide == SwipeSide.leftRight)
                 {
-                    if(position.x <= minimumPosition.x)
+                    if(targetPosition.x <= minimumPosition.x)
                         targetPosition.x = minimumPosition.x;
-                    else if(position.x >= maximumPosition.x)
+                    else if(targetPosition.x >= maximumPosition.x)
                         targetPosition.x = maximumPosition.x;
                     else
-                        targetPosition.x = Mathf.Clamp(Mathf.Round(position.x/stickStep)*stickStep, minimumPosition.x, maximumPosition.x);
+                        targetPosition.x = Mathf.Clamp(Mathf.Round(targetPosition.x/stickStep)*stickStep, minimumPosition.x, maximumPosition.x);
                 }
                 else if(swipeSide == SwipeSide.upDown)
                 {
-                    if(position.y <= minimumPosition.y)
+                    if(targetPosition.y <= minimumPosition.y)
                         targetPosition.y = minimumPosition.y;
-                    else if(position.y >= maximumPosition.y)
+                    else if(targetPosition.y >= maximumPosition.y)
                         targetPosition.y = maximumPosition.y;
                     else 
-                        targetPosition.y = Mathf.Clamp(Mathf.Round(position.y/stickStep)*stickStep, minimumPosition.y, maximumPosition.y);
+                        targetPosition.y = Mathf.Clamp(Mathf.Round(targetPosition.y/stickStep)*stickStep, minimumPosition.y, maximumPosition.y);
                 }
             }
         }

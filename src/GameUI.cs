@@ -438,6 +438,7 @@ public class GameUI : MonoBehaviour {
 		// check for pieces return early if none exist yet.
 		autorotateAllButton.SetToggleState(GamePrefs.autorotateAllHelper ? 1 : 0);
 		autorotateButton.SetToggleState(GamePrefs.autorotateHelper ? 1 : 0);
+		jigsaw.autorotate = GamePrefs.autorotateHelper;
 		edgesButton.SetToggleState(GamePrefs.edgesHelper? 1 : 0);
 		maskButton.SetToggleState(GamePrefs.maskHelper? 1 : 0);
 		previewButton.SetToggleState(GamePrefs.previewHelper? 1 : 0);

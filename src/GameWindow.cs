@@ -440,6 +440,7 @@ public class GameWindow : GKWindow
 		infoText = null;
 		if (GKBinding.FileExists(infoTextPath))
 			infoText = GKBinding.ReadFile(infoTextPath);
+		gameUI.infoButton.gameObject.SetActive(infoText != null);
 
 		// If there is a shape associated with this image...
 		if (imageCollection.ShapeExists(savedGame.imageIndex - 1))

@@ -85,6 +85,8 @@ public class JigsawRandomizePieces {
 			if (onComplete != null) {
 				GKTween.Delay(duration, onComplete).Tags("jigsaw-game").Start();
 			}
+		} else if (onComplete != null) {
+			onComplete();
 		}
 	}
 
@@ -133,7 +135,9 @@ public class JigsawRandomizePieces {
 					}
 
 					if (blind) {
+						// A blind scatter places the piece at once, visible.
 						piece.SetPosition(new Vector3(tx / 100f, ty / 100f), ang);
+						piece.opacity = 1f;
 						return 0f;
 					} else {
 						Vector3 startPos = new Vector3(tx / 100f, ty / 100f, -1f);

@@ -1259,20 +1259,20 @@ public class JigsawTouchManager : GKTouchManager
         }
         if(t)
         {
-            // Input stays off while the panel switches and non-edge board pieces hide one by one.
+            // Input stays off while the panel switches and non-edge board pieces show one by one.
             DisableAllTouches();
             if(Jigsaw.instance.panel != null && Jigsaw.instance.panel.isActive)
             {
                 Jigsaw.instance.panel.ToggleEdges(true);
             }
-            // Each hide is delayed by one more 1/N step, so with N pieces the whole sequence takes
+            // Each show is delayed by one more 1/N step, so with N pieces the whole sequence takes
             // at most about one second. Touches come back after the last step.
             float delay = 0f;
             foreach(Piece p in Jigsaw.instance.pieces)
             {
                 if(!p.isEdge && !p.onPanel)
                 {
-                    GameWindow.instance.gameUI.HidePiece(delay += 1f / Jigsaw.instance.pieces.Length, p, 1);
+                    GameWindow.instance.gameUI.HidePiece(delay += 1f / Jigsaw.instance.pieces.Length, p, 0);
                 }
             }
             GKTweenExtension.Delay(this, delay, EnableAllTouches).Start();

@@ -83,8 +83,6 @@ public class MainWindow : GKWindow
             SwitchTo(settingsWindow, Switch.MoveUp);
         };
         
-        // Shared by the closure below so each tap alternates between today's and total statistics.
-        Boolean statusState = false;
         statusText.onTap += (sender_, x, y) =>
         {
             // Touches stay disabled for the whole fade-out and fade-in (0.25 s each), so repeated
@@ -92,8 +90,8 @@ public class MainWindow : GKWindow
             GKTouchManager.DisableAllTouches();
             statusText.OpacityTo(0, 0.25F, 0).OnComplete(() =>
             {
-                UpdateStatus(statusState);
-                statusState = !statusState;
+                // Each tap shows whichever of today's and total statistics is not on screen.
+                UpdateStatus(!statusText.text.StartsWith("Today"));
                 statusText.OpacityTo(1, 0.25F, 0).OnComplete(GKTouchManager.EnableAllTouches).Start();
             }).Start();
         };

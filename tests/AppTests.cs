@@ -32,9 +32,11 @@ public class AppTests
 	public void LaunchShowsOneCoverPerSavedGameAndTodaysStatistics()
 	{
 		string data = PlayerSession.NewData();
-		var s = Screens(PlayerSession.Run("wait 1.5; screen", data));
+		var s = Screens(PlayerSession.Run("wait 1.5; screen; tap MainWindow/rightArrowButton; wait 1.5; screen; tap MainWindow/leftArrowButton; wait 1.5; screen", data));
 		Assert.Equal(2, Count(s[0], "MainWindow/gamesSwipeBox/image"));
 		Assert.Equal("Today: 0 pieces, 00:00 minutes", Text(s[0], Status));
+		// An arrow moves the covers to the next one (as far as the last cover's limit) and back.
+		Assert.Equal(new[] { "667", "467", "667" }, s.Select(p => Shown(p, "MainWindow/gamesSwipeBox/image").Split('[', ',')[1]));
 		Assert.Equal("1", Pref(data, "first-time-run-add-default-games"));
 	}
 
@@ -48,9 +50,12 @@ public class AppTests
 		Assert.Equal("Total: 1 pieces, 00:00 minutes", Text(s[1], Status));
 		Assert.Equal("Today: 1 pieces, 00:00 minutes", Text(s[2], Status));
 		Assert.InRange(int.Parse(Pref(data, "total-seconds")), 3, 15);
-		s = Screens(PlayerSession.Run("wait 1.5; screen; tap " + Status + "; wait 1; screen", data));
+		// Back on the menu after leaving it with the total shown, a tap shows the total again.
+		s = Screens(PlayerSession.Run("wait 1.5; screen; tap " + Status + "; wait 1; screen; tap MainWindow/settingsButton; wait 1; key escape; wait 1; screen; tap " + Status + "; wait 1; screen", data));
 		Assert.Equal("Today: 1 pieces, 00:00 minutes", Text(s[0], Status));
 		Assert.Equal("Total: 1 pieces, 00:00 minutes", Text(s[1], Status));
+		Assert.Equal("Today: 1 pieces, 00:00 minutes", Text(s[2], Status));
+		Assert.Equal("Total: 1 pieces, 00:00 minutes", Text(s[3], Status));
 	}
 
 	[Fact]
@@ -87,7 +92,8 @@ public class AppTests
 	{
 		const string Alert = "AlertWindow/window/";
 		var s = Screens(PlayerSession.Run(Store + "tap 337,600; wait 1.5; tap BundleWindow/unlockButton; screen; wait 1; screen; "
-			+ "tap " + Alert + "buttons/leftButton; tap " + Alert + "buttons/leftButton; wait 1; screen; key escape; wait 1.5; screen"));
+			+ "tap " + Alert + "buttons/leftButton; tap " + Alert + "buttons/leftButton; wait 1; screen; key escape; wait 1.5; screen; "
+			+ "tap 160,600; wait 1; tap 160,520; wait 1; tap 512,220; wait 3; screen"));
 		Assert.Equal("Connecting...", Text(s[0], "AlertWindow/progress/progressText"));
 		Assert.NotNull(PlayerSession.Shown(s[0], "AlertWindow/progress/dotc"));
 		Assert.Equal("Failed!", Text(s[1], Alert + "title"));
@@ -97,6 +103,9 @@ public class AppTests
 		Assert.Null(PlayerSession.Shown(s[2], Alert + "title"));
 		Assert.Equal("Masterpieces", Text(s[2], "BundleWindow/titleText"));
 		Assert.NotNull(PlayerSession.Shown(s[3], "StoreWindow/backButton"));
+		// The closed alert takes no more taps: the shape preview under its Close button starts a puzzle
+		// (the game's listing has no menu background, so it ends the last part).
+		Assert.NotNull(PlayerSession.Shown(s[3], "GameWindow/GameUI/newGameUI/bottom/startGameButton"));
 	}
 
 	[Fact]

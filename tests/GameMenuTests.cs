@@ -41,7 +41,7 @@ public class GameMenuTests
 		string data = PlayerSession.NewData();
 		string[] s = Screens(PlayerSession.Run(Landscape1 +
 			"tap " + UI + "pauseButton; wait 1; screen; tap " + UI + "playButton; wait 1; screen; " +
-			"tap " + UI + "pauseButton; wait 1; tap " + Menu + "soundButton; wait 0.5; tap " + UI + "infoButton; wait 1; screen; " +
+			"tap " + UI + "pauseButton; wait 1; tap " + Menu + "soundButton; wait 0.5; tap " + UI + "infoButton; wait 1; screen; tap " + UI + "infoButton; wait 1; screen; " +
 			"tap 100,700; wait 1; tap " + UI + "pauseButton; wait 1; tap " + Menu + "restartButton; wait 3; screen; tap GameWindow/GameUI/newGameUI/bottom/startGameButton; wait 6; " +
 			"tap " + UI + "pauseButton; wait 1; tap " + Menu + "removeButton; wait 1; tap GameWindow/abandon/noButton; wait 1; screen; " +
 			"tap " + Menu + "removeButton; wait 1; tap GameWindow/abandon/yesButton; wait 4; screen", data, 2));
@@ -49,13 +49,15 @@ public class GameMenuTests
 		Assert.NotNull(PlayerSession.Shown(s[0], UI + "playButton"));
 		Assert.Null(PlayerSession.Shown(s[1], Menu + "restartButton"));
 		Assert.NotNull(PlayerSession.Shown(s[1], UI + "pauseButton"));
-		Assert.StartsWith("GameRefs/info/infoBox/infoText [", PlayerSession.Shown(s[2], "GameRefs/info/infoBox/infoText"));
-		Assert.Contains("\"Mountain lake at dawn.", s[2]);
-		Assert.NotNull(PlayerSession.Shown(s[3], "GameWindow/GameUI/newGameUI/bottom/startGameButton"));
+		// While paused the info button lies behind the pause fade: a tap there resumes and opens no info box.
+		Assert.Null(PlayerSession.Shown(s[2], "GameRefs/info/infoBox/infoText"));
+		Assert.StartsWith("GameRefs/info/infoBox/infoText [", PlayerSession.Shown(s[3], "GameRefs/info/infoBox/infoText"));
+		Assert.Contains("\"Mountain lake at dawn.", s[3]);
+		Assert.NotNull(PlayerSession.Shown(s[4], "GameWindow/GameUI/newGameUI/bottom/startGameButton"));
 		// "No" closes the question and stays paused; "yes" goes to the menu and drops only the restarted game.
-		Assert.Null(PlayerSession.Shown(s[4], "GameWindow/abandon/question"));
-		Assert.NotNull(PlayerSession.Shown(s[4], Menu + "removeButton"));
-		Assert.NotNull(PlayerSession.Shown(s[5], "MainWindow/newPuzzleButton"));
+		Assert.Null(PlayerSession.Shown(s[5], "GameWindow/abandon/question"));
+		Assert.NotNull(PlayerSession.Shown(s[5], Menu + "removeButton"));
+		Assert.NotNull(PlayerSession.Shown(s[6], "MainWindow/newPuzzleButton"));
 		Assert.Contains("i\tgk-sounds-mute\t1", Prefs(data));
 		string[] ids = SavedIds(data);
 		Assert.Equal(3, ids.Length);
@@ -76,6 +78,9 @@ public class GameMenuTests
 		int time = int.Parse(Regex.Match(PlayerSession.Shown(s[0], End + "yourTime"), "\"(\\d+) sec\"$").Groups[1].Value);
 		Assert.InRange(time, 8, 40);
 		Assert.EndsWith("\"4\"", PlayerSession.Shown(s[0], End + "pieces"));
+		// Every button that shows lies on the 1024-pixel-wide screen.
+		Assert.All(s[0].Split('\n').Where(l => l.StartsWith(End) && l.Contains("Button [")).Select(l => Regex.Match(l, @"\[(-?\d+),\d+ (\d+)x").Groups),
+			g => Assert.InRange(int.Parse(g[1].Value), 0, 1024 - int.Parse(g[2].Value)));
 		Assert.EndsWith("\"" + (int)Math.Round(4 / (time / 60.0), MidpointRounding.ToEven) + " pieces/min\"", PlayerSession.Shown(s[0], End + "avgSpeed"));
 		Assert.EndsWith("\"" + DateTime.Now.ToString("MMM dd, yyyy", CultureInfo.InvariantCulture) + "\"", PlayerSession.Shown(s[0], End + "dateFinished"));
 		Assert.Contains("i\tbest-time-2.2-11.1\t" + time + "\n", Prefs(data));
@@ -112,5 +117,9 @@ public class GameMenuTests
 		Assert.NotNull(PlayerSession.Shown(s[2], "GameRefs/info/infoBox/infoText"));
 		Assert.Null(PlayerSession.Shown(s[3], "GameRefs/info/infoBox/infoText"));
 		Assert.Single(Regex.Matches(output, "EtceteraAndroid: web view http://www.example.com/lake\n").Cast<Match>());
+		// Next image onto a picture without a text hides the info button.
+		output = PlayerSession.Run("wait 1; tap MainWindow/newPuzzleButton; wait 2; tap 100,700; tap GameWindow/GameUI/newGameUI/bottom/nextImageButton; wait 2; screen", null, 2);
+		Assert.NotNull(PlayerSession.Shown(output, "GameWindow/Jigsaw/board/image"));
+		Assert.Null(PlayerSession.Shown(output, UI + "infoButton"));
 	}
 }

@@ -46,13 +46,13 @@ public class PlayTests
 	{
 		string turn = "down 0 517,438; wait 0.2; down 1 {0}; wait 0.2; move 1 {1}; wait 0.2; up 1 {1}; up 0 517,438; wait 0.5; screen; ";
 		string output = PlayerSession.Run(string.Format(Start, "") + "drag " + Tray + "swipebox/0 500,450 0.5; wait 0.5; " +
-			"tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
+			"tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
 			"tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
 			string.Format(turn, "517,238", "717,438") + string.Format(turn, "150,438", "517,700"));
 		var sizes = Rects(output, Board + "0").Select(r => r[2] + "x" + r[3]).ToArray();
-		// A quarter turn without autorotate, back upright with it; a second finger on the tray's blocker
-		// turns nothing, one on the board turns the held piece by the fingers' angle (-90).
-		Assert.Equal(new[] { "350x536", "536x350", "536x350", "350x536" }, sizes);
+		// The saved autorotate (on) keeps it upright; a quarter turn without autorotate, back upright with it;
+		// a second finger on the tray's blocker turns nothing, one on the board turns the held piece by the fingers' angle (-90).
+		Assert.Equal(new[] { "536x350", "350x536", "536x350", "536x350", "350x536" }, sizes);
 	}
 
 	[Fact]
@@ -189,6 +189,25 @@ public class PlayTests
 		p[0].SetXYandAngle(2, 2, 90);
 		Assert.Equal(new[] { "2.00,2.00 90", "2.00,3.00 90", "1.00,2.00 90" },
 			p.Select(q => string.Format(CultureInfo.InvariantCulture, "{0:0.00},{1:0.00} {2}", q.tr.localPosition.x, q.tr.localPosition.y, q.angle)));
+	}
+
+	[Fact]
+	public void PlacingTheLastEdgeBringsTheHiddenInnerPiecesBack()
+	{
+		var p = Pieces(0, 0, 100, 0, 200, 0);
+		var game = new GameObject("game");
+		game.SetActive(false);
+		GameWindow.instance = game.AddComponent<GameWindow>();
+		GameWindow.instance.gameUI = game.AddComponent<GameUI>();
+		p[0].isEdge = p[1].isEdge = p[0].placed = p[1].placed = true;
+		p[2].gameObject.SetActive(false);
+		bool edges = GamePrefs.edgesHelper;
+		GamePrefs.edgesHelper = true;
+		typeof(JigsawTouchManager).GetMethod("CheckEdgesHelper", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(p[0].jigsaw.touchManager, null);
+		GamePrefs.edgesHelper = edges;
+		InProcessEngine.Frames(60);
+		Assert.True(p[2].gameObject.activeSelf);
+		Assert.Equal(1, p[2].tr.localScale.x, 2);
 	}
 
 	[Fact]

@@ -29,10 +29,12 @@ public class PublicCallsTests
 		Assert.Equal(new[] { "id", "name", "hp" }, rows[0]);
 		Assert.Equal(new[] { "slime", "Big, green", "5" }, rows[1]);
 		Assert.Equal(new[] { "bat", "Bat" }, rows[2]);
-		Hashtable table = GKCSV.Get2DHashtable("id,name,hp\nslime,Slime,5\nslime,Other,6,extra\nbat,Bat");
+		Hashtable table = GKCSV.Get2DHashtable("id,name,hp\nslime,Slime,5\nslime,Other,6,extra\nbat,Bat\nrat,,3");
 		Assert.Equal("Other", ((Hashtable)table["slime"])["name"]);
 		Assert.Equal(2, ((Hashtable)table["slime"]).Count);
 		Assert.False(((Hashtable)table["bat"]).ContainsKey("hp"));
+		// An empty cell keeps its column.
+		Assert.Equal(new[] { "", "3" }, new[] { ((Hashtable)table["rat"])["name"], ((Hashtable)table["rat"])["hp"] });
 		Assert.Null(GKCSV.CSVDecode("a,\"open"));
 	}
 

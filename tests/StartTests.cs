@@ -77,6 +77,9 @@ public class StartTests
 		Assert.NotNull(PlayerSession.Shown(s[5], Bottom + "nextShapeButton"));
 		SavedGame g = Saved(data)[0];
 		Assert.Equal(new[] { 2, 3, 11, 1 }, new[] { g.imageNid, g.imageIndex, g.maskNid, g.maskIndex });
+		// Surprise me scatters the pieces at once: visible, and the tray opens with them.
+		string blind = PlayerSession.Run("wait 1; " + chooser + "tap 162,574; wait 2.5; " + Start + "wait 6; screen");
+		Assert.Equal(4, Enumerable.Range(0, 4).Count(i => PlayerSession.Shown(blind, "GameWindow/horizontalPanel/panel/swipebox/" + i)?.Contains(" a=1") == true));
 	}
 
 	[Fact]

@@ -53,8 +53,8 @@ public class StoreTests
 	[Fact]
 	public void BuyingUnlockingAndUpgradingFailUnpaidAndUnlockNothing()
 	{
-		// A second, premium collection in the paid bundle offers the upgrade.
-		string data = DataWithContent(json => json.Replace("\"inapp_purchase_id\": \"collection_paid\"", "\"inapp_purchase_id\": \"collection_paid\"}, {\"id\": 32, \"type\": \"jigsaw_collection\", \"changed\": \"1700000000\", \"title\": \"More Masters\", \"category\": [\"Art\"], \"images_count\": \"0\", \"paid_content\": \"2\", \"load_on_demand\": \"1\""));
+		// The served paid bundle's premium collection, More Masters, offers the upgrade.
+		string data = PlayerSession.NewData();
 		string o = PlayerSession.Run(Store + Masterpieces + "tap BundleWindow/unlockButton; screen; wait 1; screen; " + Close + FirstCollection + "tap CollectionWindow/buttons/buyButton; wait 1; screen; " + Close
 			+ "key escape; wait 1; tap 337,521; wait 1; tap CollectionWindow/buttons/upgradeButton; wait 1; screen; " + Close + "screen", data);
 		Assert.Equal("Connecting...", Texts(o, "AlertWindow/progress/progressText")[0]);
