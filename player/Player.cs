@@ -414,7 +414,7 @@ static class Player {
 		if (layer >= 0) g.layer = layer;
 		var s = g.AddComponent<GKSwipeBox>();
 		s.swipeSide = upDown ? GKSwipeBox.SwipeSide.upDown : GKSwipeBox.SwipeSide.leftRight;
-		s.info = new GKBoxInfo { initializedResolution = -1, resolutions = new GKBoxResolutionInfo[GKResolutionManager.resolutions.Length] };
+		s.info = new GKBoxInfo { resolutions = new GKBoxResolutionInfo[GKResolutionManager.resolutions.Length] };
 		s.info.resolutions[res] = new GKBoxResolutionInfo { position = new Vector2(x, y), size = new Vector2(w, h) };
 		s.SetResolution(res);
 		return s;

@@ -476,8 +476,8 @@ public class Bundle
     {
         LoadCover();
         
-        // onTap is invoked without a null check when a cover is tapped.
-        GKBase image = GameMisc.CreateTapableImage(parent, 163, 194, Main.scale, coverMaterial, delegate () { onTap(this); }, true);
+        // A cover made with no onTap does nothing when tapped.
+        GKBase image = GameMisc.CreateTapableImage(parent, 163, 194, Main.scale, coverMaterial, delegate () { if (onTap != null) onTap(this); }, true);
         var cover = GameKit.CopyFrom(GameKit.CreateObject(image, "new-obj"), GameRefs.instance.bundleCover);
         cover.transform.localPosition = new UnityEngine.Vector3(0, 0, 0.02f);
         image.transform.localPosition = new UnityEngine.Vector3((index * 1.75f - Main.swipeboxWidth / 2.0f) * Main.scale, 0);

@@ -6,7 +6,7 @@ using ResType = GKResources.Type;
 
 public class GKAudioSource : IDisposable {
 	private static AndroidJavaClass pluginClass;
-	private float _volume;
+	private float _volume = 1f;
 	private bool _loop;
 	private bool _mute;
 	private GKResources.Loader loader;
@@ -101,6 +101,7 @@ public class GKAudioSource : IDisposable {
 	}
 
 	public void Load(string path, System.Action onLoad) {
+		Unload();
 		#if UNITY_ANDROID && !UNITY_EDITOR
 
 		if(pluginClass == null) {
@@ -112,6 +113,9 @@ public class GKAudioSource : IDisposable {
 				audioSource = NewAudioSource();
 				audioClip = ac;
 				audioSource.clip = ac;
+				audioSource.loop = _loop;
+				audioSource.volume = _volume;
+				audioSource.mute = _mute;
 
 				onLoad();
 	        }).Start();

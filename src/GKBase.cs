@@ -155,7 +155,7 @@ public class GKBase:MonoBehaviour {
 		for( int i = 0; i < _colors.Length; i++ ) {
 			_colors[i].a = (byte)( _color.a * f );
 		}
-		if( mesh != null ) { 
+		if( mesh != null && mesh.vertices.Length > 0 ) { 
 			mesh.colors32 = _colors;
 		}
 	}

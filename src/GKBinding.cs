@@ -178,9 +178,8 @@ public static class GKBinding {
 				GKBindingManager.instance.queue.Enqueue(new object[] { resource, index } );
 			}
 
-			// Runs on the pool thread once all images are queued, possibly before any texture has
-			// been uploaded.
-			onComplete();
+			// Queued behind the images, so it runs on the main thread once they are uploaded.
+			GKBindingManager.instance.queue.Enqueue(onComplete);
 
 			DetachThread();
 		});
@@ -189,8 +188,12 @@ public static class GKBinding {
 	public static void DownloadBytes(bool gzipped, string url, Action<byte[]> onComplete, Action<string> onError) {
 		GKBindingManager.instance.StartCoroutine(
 			GKBindingManager.instance.DownloadBytes(url, (data) => {
-				if (onComplete != null)
-					onComplete.Invoke(gzipped ? UnGzip(data) : data);
+				// Gzipped data that does not inflate is an error, not data.
+				if (gzipped) data = UnGzip(data);
+				if (data == null && onError != null)
+					onError("Data could not be inflated");
+				else if (onComplete != null)
+					onComplete.Invoke(data);
 			}, onError)
 		);
 	}
@@ -242,9 +245,10 @@ public static class GKBinding {
 	}
 
 	public static byte[] Gzip(byte[] data) {
-		// Output is capped at the input length, and only one Deflate call is made, so data that
-		// does not shrink enough comes back cut short.
-		var buffer = new byte[data.Length];
+		// Deflate is called until the stream is finished, so data that does not shrink comes back
+		// whole, only longer.
+		var buffer = new byte[data.Length + 64];
+		var ms = new MemoryStream(buffer.Length);
 
 
 		var  defl =
@@ -252,9 +256,8 @@ public static class GKBinding {
 		defl.SetInput(data);
 		defl.Finish();
 
-		var l = defl.Deflate(buffer);
-		Array.Resize(ref buffer, l);
+		while (!defl.IsFinished) ms.Write(buffer, 0, defl.Deflate(buffer));
 
-		return buffer;
+		return ms.ToArray();
 	}
 }

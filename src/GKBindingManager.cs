@@ -64,7 +64,10 @@ public class GKBindingManager : MonoBehaviour {
 		// All queued textures are uploaded in one frame, since GL texture creation must happen on
 		// the main thread.
 		while (queue.Count > 0) {
-			var data = (object[])queue.Dequeue();
+			var item = queue.Dequeue();
+			// A batch's completion comes after its images.
+			if (item is Action) { ((Action)item)(); continue; }
+			var data = (object[])item;
 			var resource = (GKResources.Resource)data[0];
 			var index = (int)data[1];
 
@@ -132,8 +135,8 @@ public class GKBindingManager : MonoBehaviour {
 
 		Downloader dl;
 		if (downloaders.TryGetValue(a[0], out dl)) {
-			// Percent uses integer division, so 50 of 200 gives 25; a total of 0 throws.
-			dl.onProgress(100 * w / t, w, t);
+			// Percent uses integer division, so 50 of 200 gives 25; an unknown total of 0 gives 0.
+			dl.onProgress(t > 0 ? (int)(100L * w / t) : 0, w, t);
 		}
 
 	}

@@ -24,7 +24,7 @@ public class GKBoxInfo {
 	public int resolutionsMask = -1;
 	
 	[NonSerialized]
-	public int initializedResolution;
+	public int initializedResolution = -1;
 	[NonSerialized]
 	public GKBoxResolutionInfo currentResolution;
 }

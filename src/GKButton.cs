@@ -107,7 +107,7 @@ public Action action;
 						other.buttonOver.OpacityTo(0, 0.1f, 0).Start();
 					}
 					else {
-						other.buttonOver.OpacityTo(1, 0.1f, 0).Start();
+						other.buttonOver.OpacityTo(0, 0.1f, 0).Start();
 					}
 					other.pressed = false;
 				}
@@ -144,15 +144,15 @@ public Action action;
 			this.Delay(downDelay, onFingerDown).Target(this).Tags("down-delay").Start();
 	}
 	void OnFingerUp(GKBase self, int fingerId) {
-		// A pressed choice button keeps its highlight, and a release without a matching finger
-		// down is ignored.
-		if (pressed || !down) return;
+		// A release without a matching finger down is ignored, and a pressed choice button keeps
+		// its highlight.
+		if (!down) return;
 		if (action == Action.ScaleUp) {
 			this.Scale(0.25f, 0.1f).To(1.0f, 1.0f).Start();
 		} else if (action == Action.ScaleDown) {
 			this.Scale(0.25f, 0.1f).To(1.0f, 1.0f).Start();
 		}
-		if (buttonOver != null) {
+		if (buttonOver != null && !pressed) {
 			if (hideDefaultOnTap && button != null)
 				button.OpacityTo(1, 0.5f, 0.1f).Start();
 			var tween = buttonOver.OpacityTo(0, 0.5f, 0.1f);

@@ -17,9 +17,9 @@ public class GKObject : GKBase
 			if (value.Equals(info.color)) return;
 			info.color = value;
 			_color = value;
-			// With no resolution data or mesh yet, a full SetResolution builds them; otherwise
-			// only the colours are rewritten.
-			if (info.resolutionData == null || mesh == null)
+			// With no resolution data, mesh or colours yet, a full SetResolution builds them;
+			// otherwise only the colours are rewritten.
+			if (info.resolutionData == null || mesh == null || _colors == null)
 				SetResolution(GKResolutionManager.resolution);
 			else
 			{
@@ -113,7 +113,7 @@ public class GKObject : GKBase
 					info.resolutionData.texturePath[i] != null && info.resolutionData.texturePath[i].IndexOf("Assets/Resources/") == 0)
 					{
 						string resourcePath = GKResources.GetResourcePath(info.resolutionData.texturePath[i]);
-						Debug.Log("Loading: " + resourcePath + "  for: " + transform.parent.name + "/" + name);
+						Debug.Log("Loading: " + resourcePath + "  for: " + (transform.parent != null ? transform.parent.name : "") + "/" + name);
 						info.resolutionData.materials[i].mainTexture = Resources.Load(resourcePath, typeof(Texture2D)) as Texture2D;
 						GKResources.atlasMaterials[info.resolutionData.texturePath[i].Substring(17)] = info.resolutionData.materials[i];
 					}

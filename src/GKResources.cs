@@ -65,6 +65,8 @@ public class GKResources : MonoBehaviour {
 			if (audioLoadersCount < MAX_AUDIO_LOADERS) {
 				var count = Mathf.Min(MAX_AUDIO_LOADERS - audioLoadersCount, newAudioLoaders.Count);
 				for (int i = 0; i < count; i++) {
+					// An audio file that was first downloaded still holds its web slot; it is given back here.
+					if (newAudioLoaders[i].decrement != null) newAudioLoaders[i].decrement();
 					newAudioLoaders[i].decrement = delegate{ audioLoadersCount--; };
 					newAudioLoaders[i].StartAudio();
 				}
@@ -159,19 +161,19 @@ public class GKResources : MonoBehaviour {
 	
 	public static string EscapePath(string path) {
 		string hex = "0123456789abcdef";
-		// Each escaped character grows to three ('%' plus two hex digits), so three times the
-		// input length always fits. A space (32) becomes "%20".
-		char[] res = new char[path.Length * 3];
+		// The path is escaped byte by byte in UTF-8. Each escaped byte grows to three ('%' plus two
+		// hex digits), so three times the byte count always fits. A space (32) becomes "%20".
+		byte[] bytes = Encoding.UTF8.GetBytes(path);
+		char[] res = new char[bytes.Length * 3];
 		int resPtr = 0;
-		foreach (char c in path) {
+		foreach (byte c in bytes) {
 			// Escape non printable characters, anything above the tilde (~) and some specific characters
-			if (c <= 32 || c > 126 || "&;=?\"'%+#|".IndexOf(c) >= 0) {
-				// Only the low byte is written as two hex digits.
+			if (c <= 32 || c > 126 || "&;=?\"'%+#|".IndexOf((char)c) >= 0) {
 				res[resPtr++] = '%';
 				res[resPtr++] = hex[(c >> 4)];
 				res[resPtr++] = hex[(c & 15)];
 			} else {
-				res[resPtr++] = c;
+				res[resPtr++] = (char)c;
 			}
 		}
 		return new string(res, 0, resPtr);
@@ -425,8 +427,11 @@ public class GKResources : MonoBehaviour {
 		}
 		
 		public void ReachabilityChanged() {
-			// Only failed web loads that were not cancelled are retried, and with no new loader.
-			if (restartOnReachable && error != null && !isLoaded && !isLoading && !cancel && (path == null || path.StartsWith("http"))) {
+			// Only failed web loads that were not cancelled are retried, and with no new loader. A
+			// failure counts as loaded, so the error and that flag are cleared first.
+			if (restartOnReachable && error != null && !isLoading && !cancel && (path == null || path.StartsWith("http"))) {
+				error = null;
+				isLoaded = false;
 				Load(null);
 			}
 		}
@@ -510,8 +515,8 @@ public class GKResources : MonoBehaviour {
 		}
 		
 		private void Completed(Loader loader) {
-			if (error != null && loader.onError != null) {
-				loader.onError(error);
+			if (error != null) {
+				if (loader.onError != null) loader.onError(error);
 			} else if (type == Type.Zip && loader.onCompleteText != null) {
 				loader.onCompleteText(path);
 			} else if (type == Type.Audio && loader.onCompleteAudio != null) {
@@ -887,7 +892,7 @@ public class GKResources : MonoBehaviour {
 		var groupTag = '-' + groupName + '-';
 		foreach (var kv in atlasMaterials) {
 			var dash = kv.Key.IndexOf('-');
-			if (kv.Value != null || dash < 0 || dash != kv.Key.IndexOf(groupTag)) {
+			if (kv.Value == null || dash < 0 || dash != kv.Key.IndexOf(groupTag)) {
 				continue;
 			}
 			Debug.Log("Loading: " + kv.Key);

@@ -130,7 +130,7 @@ public class GKText : GKBase
             if(info.resolutionData.font.pages[i].material != null && info.resolutionData.font.pages[i].material.mainTexture == null && info.resolutionData.font.pages[i].texturePath != null && info.resolutionData.font.pages[i].texturePath.IndexOf("Assets/Resources/") == 0)
             {
                 string resourcePath = GKResources.GetResourcePath(info.resolutionData.font.pages[i].texturePath);
-                Debug.Log("Loading: "+resourcePath+"  for: "+transform.parent.name+"/"+name);
+                Debug.Log("Loading: "+resourcePath+"  for: "+(transform.parent != null ? transform.parent.name : "")+"/"+name);
                 info.resolutionData.font.pages[i].material.mainTexture = Resources.Load(resourcePath, typeof(Texture2D)) as Texture2D;
                 GKResources.atlasMaterials[info.resolutionData.font.pages[i].texturePath.Substring(17)] = info.resolutionData.font.pages[i].material;
             }
@@ -207,10 +207,10 @@ public class GKText : GKBase
         int numMaterials = 0;
         int[] charCounts = new int[font.pages.Length];
         // lines[i] marks the char that begins a new line; lineWidths holds one width per line in
-        // order.
+        // order, one more than there are breaks.
         bool[] lines = new bool[_text.Length];
         float[] charWidths = new float[_text.Length];
-        float[] lineWidths = new float[_text.Length];
+        float[] lineWidths = new float[_text.Length + 1];
         int wordsCount = 0;
         
         int drawedChars = 0;
@@ -230,8 +230,8 @@ public class GKText : GKBase
             int charId = _text[i];
             
             // Inline colour code %cRRGGBB: it sets the tint for the following chars and is skipped
-            // entirely. Invalid hex makes byte.Parse throw.
-            if(charId == '%' && i+1 < _text.Length && _text[i+1] == 'c' && i+7 < _text.Length)
+            // entirely. A %c not followed by six hex digits is drawn as plain text.
+            if(charId == '%' && i+1 < _text.Length && _text[i+1] == 'c' && i+7 < _text.Length && Array.TrueForAll(_text.Substring(i+2, 6).ToCharArray(), Uri.IsHexDigit))
             {
                 var colorStr = _text.Substring(i+2, 2);
                 currentColor.r = byte.Parse(colorStr, System.Globalization.NumberStyles.HexNumber);
@@ -288,7 +288,8 @@ public class GKText : GKBase
                         lineWidths[wordsCount++] = lineWidth;
                         
                         lastSpace = -1;
-                        lineWidth = charWidth;
+                        // The char's own width is added below, as for every char.
+                        lineWidth = 0;
                     }
                 }
                 else

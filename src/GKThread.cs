@@ -7,7 +7,7 @@ using System.Threading;
 using UnityEngine;
 
 public class GKThread : GKTween.Base {
-  private bool done;
+  private volatile bool done;
   private Action<object> action;
   private object state;
 

@@ -89,8 +89,9 @@ public class GKWindow : MonoBehaviour
                 {
                     Exit();
                     // The argument is set before Enter so that an overridden Enter can already
-                    // read it.
+                    // read it. A window that a slide left off-screen comes back to its place.
                     window._argument = argument;
+                    window.transform.localPosition = new Vector3(0, 0, window.transform.localPosition.z);
                     window.Enter();
                     fullscreenFade.OpacityTo(0, 0.4f).Activate.OnComplete
                     (delegate()

@@ -324,8 +324,8 @@ public class GameEnd : MonoBehaviour {
     /// <summary>
     /// Coroutine that leaves a PNG path for sharing. With the shine overlay visible it reuses
     /// GameWindow.imagePath, so no screen is captured and no rotation is set. Otherwise the screen
-    /// is captured and moved to the cache folder. onComplete runs only after onSuccess; onError is
-    /// never called here.
+    /// is captured and moved to the cache folder. onComplete runs after onSuccess, or after onError
+    /// when no capture appears.
     /// </summary>
     IEnumerator Screenshot(Action<string> onSuccess, Action onError, Action onComplete) {
         GKTouchManager.DisableAllTouches();
@@ -343,10 +343,14 @@ public class GameEnd : MonoBehaviour {
             }
             Application.CaptureScreenshot("screenshot.png");
             // CaptureScreenshot writes the file asynchronously, so this polls every 0.1 s for up
-            // to 40 tries, about 4 seconds. It does not fail when the time runs out, and File.Move
-            // below then meets a missing file.
+            // to 40 tries, about 4 seconds. When the time runs out the error is reported.
             for (var ts = 0; !File.Exists(path) && ts < 40; ts++) {
                 yield return new WaitForSeconds(0.1f);
+            }
+            if (!File.Exists(path)) {
+                onError();
+                onComplete();
+                yield break;
             }
             // One more frame so the file is fully written before it is moved.
             yield return null;

@@ -348,6 +348,8 @@ public static class GameMisc {
 		if (infoBoxBackground != null && t.text == text) return;
 		
 		GKTween.Stop("info-box-hide");
+		// The earlier box's pending hide would hide this one early.
+		GKTween.Stop("info-text");
 		
 		if (infoBoxBackground != null) UnityEngine.Object.Destroy(infoBoxBackground.gameObject);
 		
@@ -387,7 +389,7 @@ public static class GameMisc {
 		
 		GameRefs.instance.infoBox.Move(0.5f, 0).ToY(Main.statusBarVisible ? -0.2f * Main.scale : 0f).Ease(GKTween.Ease.easeOutElastic).Start();
 		
-		Jigsaw.instance.timer.isTransparent = true;
+		if (Jigsaw.instance != null) Jigsaw.instance.timer.isTransparent = true;
 		
 		infoBoxBackground = g;
 		
@@ -403,7 +405,7 @@ public static class GameMisc {
 			GKTween.Stop("info-text");
 			GKTween.Stop(g);
 			
-			Jigsaw.instance.timer.isTransparent = false;
+			if (Jigsaw.instance != null) Jigsaw.instance.timer.isTransparent = false;
 			
 			GameRefs.instance.infoBox.Move(0.25f, 0).ToY(infoTextY)
 				.Tags("info-box-hide")

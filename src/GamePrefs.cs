@@ -286,7 +286,8 @@ public class GamePrefs {
 		
 		lastCollections.Remove(collectionId);
 		lastCollections.Add(collectionId);
-		while (lastCollections.Count > 32) lastCollections.RemoveAt(lastCollections.Count - 1);
+		// The newest id is last, so the oldest one at the front goes.
+		while (lastCollections.Count > 32) lastCollections.RemoveAt(0);
 		
 		PlayerPrefs.SetString("last-open-collections", string.Join("|", Array.ConvertAll(lastCollections.ToArray(), i => i.ToString())));
 	}

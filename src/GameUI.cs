@@ -277,10 +277,11 @@ public class GameUI : MonoBehaviour {
 				}
 			}
 			
-			// Touches stay disabled until the last fall sound plus a margin. If no sound was
-			// scheduled past delay 0, they are re-enabled at once, not waiting for the tweens.
+			// Touches stay disabled until the last fall sound's drop has ended (0.451 s after its
+			// delay). If no sound was scheduled past delay 0, they are re-enabled at once, not waiting
+			// for the tweens.
 			if (lastSoundDelay > 0f) {
-				this.Delay(lastSoundDelay + 0.3f, () => {
+				this.Delay(lastSoundDelay + 0.451f, () => {
 					GKTouchManager.EnableAllTouches();
 				}).Start();
 			} else {

@@ -98,17 +98,17 @@ public class Irc: IDisposable {
                     success = true;
                 }
                 Match match;
-                if ((match = Regex.Match(line, @"PING \:(\w+)", RegexOptions.IgnoreCase)).Success){
+                if ((match = Regex.Match(line, @"PING \:(\S+)", RegexOptions.IgnoreCase)).Success){
                     Write("PONG :" + match.Groups[1]);
                 } else if ((match = Regex.Match(line, @"\:.+? 353 .+? = #(.+?) \:(.+)")).Success){
                     users = users.Union(match.Groups[2].Value.Trim().Split(' ').Select(a=>a.Trim('@'))).ToArray();
                     success = true;
-                } else if ((match = Regex.Match(line, @"\:(.+?)!.*? PRIVMSG " + ircNick.Trim('@') + " \\:(.*)")).Success){
+                } else if ((match = Regex.Match(line, @"\:(.+?)!.*? PRIVMSG " + Regex.Escape(ircNick.Trim('@')) + " \\:(.*)")).Success){
                     OnPmMessage(match.Groups[1].Value, "<color=#" + colorUsername + ">" + match.Groups[1].Value + ":</color> " + match.Groups[2].Value);
                 } else if ((match = Regex.Match(line, @"\:(.+?)!.*? PRIVMSG .*? \:(.*)")).Success){
                     OnMessage("<color=#" + colorUsername + ">" + match.Groups[1].Value + ":</color> " + match.Groups[2].Value);
                 } else if ((match = Regex.Match(line, @"\:(.+?)!.*? PART")).Success){
-                    users = users.Where(a=>!a.Contains(match.Groups[1].Value)).ToArray();
+                    users = users.Where(a=>a != match.Groups[1].Value).ToArray();
                     OnMessage("<color=#" + colorUsername + ">" + match.Groups[1].Value + "</color> leaved");
                 } else if ((match = Regex.Match(line, @"\:(.+?)!.*? JOIN")).Success){
                     users = users.Union(new string[]{match.Groups[1].Value}).ToArray();

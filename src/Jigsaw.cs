@@ -534,8 +534,9 @@ public class Jigsaw : MonoBehaviour
 		}
 		var gd=new GameData();
 		gd.timeSpent=Mathf.RoundToInt(timer.time);
-		// gd is new here, so finishedAt is always 0 at this point and takes the current time
-		// whenever the game is finished.
+		// A finished game keeps the finish time its saved game holds; one finished just now takes
+		// the current time.
+		if(finished) gd.finishedAt=GameWindow.instance.savedGame.finishedAt;
 		if(finished && gd.finishedAt==0) gd.finishedAt=DateTime.Now.Ticks;
 		int placedPieces=0;
 		gd.pieces=new PieceData[pieces.Length+1];

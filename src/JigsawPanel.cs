@@ -461,9 +461,8 @@ public class JigsawPanel: MonoBehaviour {
 				}
 			}
 
-			// Shuffles with a random comparator for two passes; the order is not uniform and may
-			// be inconsistent.
-			for (int i = 0; i < 2; i ++) pieces.Sort(delegate (Piece u, Piece v) { return Random.Range(-1, 1); });
+			// Shuffles with Fisher-Yates: each piece swaps with a random one at or before it.
+			for (int i = pieces.Count - 1; i > 0; i --) { int k = Random.Range(0, i + 1); Piece u = pieces[i]; pieces[i] = pieces[k]; pieces[k] = u; }
 
 			foreach (JigsawTouchManager.JigsawTouchInfo t in jigsaw.touchManager.jigsawTouches) {
 				if (t.active && t.piece != null) {

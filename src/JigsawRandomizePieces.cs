@@ -13,10 +13,10 @@ public class JigsawRandomizePieces {
 		maskHeight = jigsaw.mask.height + 64;
 		pieces = new Piece[jigsaw.pieces.Length];
 		Array.Copy(jigsaw.pieces, pieces, jigsaw.pieces.Length);
-		for (int i = 0; i < 4; i++) {
-			// Random comparer gives an unstable shuffle; repeating it four times mixes the order
-			// further.
-			Array.Sort(pieces, (x, y) => UnityEngine.Random.Range(-1, 2));
+		for (int i = pieces.Length - 1; i > 0; i--) {
+			// Fisher-Yates shuffle: each piece swaps with a random one at or before it.
+			int k = UnityEngine.Random.Range(0, i + 1);
+			Piece p = pieces[i]; pieces[i] = pieces[k]; pieces[k] = p;
 		}
 
 

@@ -814,7 +814,8 @@ public class JigsawTouchManager : GKTouchManager
             if(Jigsaw.instance.panelType == Jigsaw.PanelType.Horizontal && Mathf.Abs(touch.deltaPosition.x) / 400f > GKResolutionManager.dpi / 5f ||
                 Jigsaw.instance.panelType == Jigsaw.PanelType.Vertical && Mathf.Abs(touch.deltaPosition.y) / 400f > GKResolutionManager.dpi / 5f)
             {
-                GKTween.Stop("jigsaw-game", "rotate-" + touch.piece.mainPiece.index);
+                GKTween.Stop(touch.piece, "jigsaw-game");
+                GKTween.Stop("rotate-" + touch.piece.mainPiece.index);
                 touch
                     .piece
                     .Scale(0.5f, 0f)

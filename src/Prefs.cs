@@ -82,7 +82,7 @@ public class Prefs {
 	/// <param name="key">Key.</param>
 	/// <param name="defaultValue">Default value.</param>
 	public object Get (string key, object defaultValue = null) {
-		if (defaultValue != null && !data.ContainsKey(key)) {
+		if (!data.ContainsKey(key)) {
 			return defaultValue;
 		}
 		return data[key];

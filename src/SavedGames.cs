@@ -165,8 +165,8 @@ public class SavedGames
 			Collection imgCollection = imageCollections[UnityEngine.Random.Range(0, imageCollections.Count)],
 			maskCollection = maskCollections[UnityEngine.Random.Range(0, maskCollections.Count)];
 
-			// This index runs from 0 to imagesCount - 1, while GetSavedGames needs one above 0, so
-			// a 0 drawn here makes the puzzle hidden.
+			// These indexes run from 0 to imagesCount - 1, as ShapeExists takes them; the saved game
+			// gets them 1-based.
 			int imgIndex = UnityEngine.Random.Range(0, imgCollection.imagesCount),
 			maskIndex = UnityEngine.Random.Range(0, maskCollection.imagesCount);
 
@@ -180,9 +180,9 @@ public class SavedGames
 				while (c++ < 10 && !maskCollection.ShapeExists(maskIndex)) maskIndex = UnityEngine.Random.Range(0, maskCollection.imagesCount);
 				// Skips this puzzle if no shape was found, so fewer than count puzzles can be
 				// added.
-				if (c >= 10) continue;
+				if (!maskCollection.ShapeExists(maskIndex)) continue;
 			}
-			games.Add(new SavedGame(imgCollection.id, imgIndex, maskCollection.id, maskIndex, 0));
+			games.Add(new SavedGame(imgCollection.id, imgIndex + 1, maskCollection.id, maskIndex + 1, 0));
 		}
 		if (games.Count == 0) return; // There is no game yet
 

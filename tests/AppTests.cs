@@ -172,6 +172,21 @@ public class AppTests
 	}
 
 	[Fact]
+	public void TextBreaksAtNewlinesAndWrapsCharsAtItsWidth()
+	{
+		InProcessEngine.Start();
+		var font = new GKDataFont { size = 20, lineHeight = 20, pages = new[] { new GKDataCharPage { material = new Material(Shader.Find("GameKit/Alpha Blended")) } },
+			chars = Enumerable.Range(32, 224).Select(i => new GKDataCharInfo { id = i, width = 10, height = 20, xAdvance = 10 }).ToArray() };
+		var t = new GameObject("text").AddComponent<GKText>();
+		t.info = new GKTextInfo { wrapByWord = false, resolutionData = new GKTextResolutionsInfo { font = font, fontSize = 100, maxWidth = 25 } };
+		Func<string, float> height = s => { t.text = s; t.UpdateMesh(); return t.mesh.bounds.size.y; };
+		// Four chars of 10 in a width of 25 make two lines of two; line breaks alone draw nothing.
+		Assert.Equal(height("aa\naa"), height("aaaa"), 3);
+		Assert.Equal(0, height("\n\n"));
+		UnityEngine.Object.Destroy(t.gameObject);
+	}
+
+	[Fact]
 	public void StatisticsLoadForTodayResetOnANewDayAndAreSavedOnPause()
 	{
 		InProcessEngine.Start();

@@ -102,8 +102,8 @@ public class ChatTests
 					Assert.StartsWith("USER me ", r.ReadLine());
 					w.Write(":srv 001 me :Welcome\r\n:srv 005 me CHANTYPES=# :are supported\r\n");
 					Assert.Equal("JOIN #Trivia", r.ReadLine());
-					w.Write("PING :srv\r\n");
-					Assert.Equal("PONG :srv", r.ReadLine());
+					w.Write("PING :irc.srv.example\r\n");
+					Assert.Equal("PONG :irc.srv.example", r.ReadLine());
 					w.Write(":bob!b@h PRIVMSG me :psst\r\n");
 				}
 				Assert.True(dropped.Wait(5000));

@@ -48,7 +48,7 @@ public class PlayTests
 		string output = PlayerSession.Run(string.Format(Start, "") + "drag " + Tray + "swipebox/0 500,450 0.5; wait 0.5; " +
 			"tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
 			"tap " + Help + "autorotateButton; wait 0.3; tap " + Board + "0; tap " + Board + "0; wait 0.5; screen; " +
-			string.Format(turn, "517,238", "717,438") + string.Format(turn, "150,438", "517,700"));
+			string.Format(turn, "517,190", "717,438") + string.Format(turn, "150,438", "517,700"));
 		var sizes = Rects(output, Board + "0").Select(r => r[2] + "x" + r[3]).ToArray();
 		// The saved autorotate (on) keeps it upright; a quarter turn without autorotate, back upright with it;
 		// a second finger on the tray's blocker turns nothing, one on the board turns the held piece by the fingers' angle (-90).
@@ -61,7 +61,7 @@ public class PlayTests
 		const string V = "GameWindow/verticalPanel/panel/swipebox/";
 		string output = PlayerSession.Run(string.Format(Start, "tap GameWindow/GameUI/newGameUI/bottom/nextShapeButton; wait 2; ") +
 			"screen; tap " + Tray + "switchButton; wait 1.5; screen; drag 825,550 825,150 0.5; wait 1.5; screen; " +
-			"drag " + V + "1 400,400 0.5; wait 1; screen; drag " + Board + "1 825,450 0.5; wait 1; screen; " +
+			"drag " + V + "7 400,400 0.5; wait 1; screen; drag " + Board + "7 825,450 0.5; wait 1; screen; " +
 			"tap GameWindow/GameUI/helpersButton; wait 0.5; tap " + Help + "edgesButton; wait 1.5; screen");
 		// 3x3: the middle piece 4 stays off the tray while only edges are shown.
 		Assert.Equal(8, Enumerable.Range(0, 9).Count(i => Rects(output, Tray + "swipebox/" + i).Count == 1));
@@ -70,10 +70,10 @@ public class PlayTests
 		var p0 = Rects(output, V + "0");
 		// A drag along the tray that began on a piece scrolls the tray and leaves the piece on it.
 		Assert.InRange(p0[0][1] - p0[1][1], 170, 180);
-		var p1 = Rects(output, V + "1");
-		// Piece 1 leaves the tray for one listing (given to the board), then is taken back.
-		Assert.Equal(4, p1.Count);
-		Assert.Single(Rects(output, Board + "1"));
+		var p7 = Rects(output, V + "7");
+		// Piece 7 leaves the tray for one listing (given to the board), then is taken back.
+		Assert.Equal(4, p7.Count);
+		Assert.Single(Rects(output, Board + "7"));
 		Assert.Single(Rects(output, V + "4"));
 	}
 

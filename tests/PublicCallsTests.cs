@@ -63,5 +63,9 @@ public class PublicCallsTests
 		Assert.True(packed.Length < data.Length / 10);
 		Assert.Equal(data, GKBinding.UnGzip(packed));
 		Assert.Null(GKBinding.UnGzip(new byte[] { 1, 2, 3 }));
+		// Data that does not shrink comes back whole.
+		byte[] noise = new byte[1000];
+		new Random(1).NextBytes(noise);
+		Assert.Equal(noise, GKBinding.UnGzip(GKBinding.Gzip(noise)));
 	}
 }

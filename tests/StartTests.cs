@@ -85,17 +85,18 @@ public class StartTests
 	[Fact]
 	public void SavedCoverReopensThePuzzleAsLeft()
 	{
-		string data = PlayerSession.NewData(), piece = "GameWindow/Jigsaw/board/1", timer = "GameWindow/GameUI/JigsawTimer/timer/";
-		var a = Screens(PlayerSession.Run(NewGame + Start + "wait 0.8; drag " + piece + " 639,479; wait 3; tap GameWindow/GameUI/helpersButton; wait 0.5; screen; "
+		string data = PlayerSession.NewData(), piece = "GameWindow/Jigsaw/board/0", timer = "GameWindow/GameUI/JigsawTimer/timer/", tray = "GameWindow/horizontalPanel/panel/swipebox/";
+		var a = Screens(PlayerSession.Run(NewGame + Start + "wait 5; drag " + tray + "0 279,558 0.5; wait 3; tap GameWindow/GameUI/helpersButton; wait 0.5; screen; "
 			+ "tap GameWindow/GameUI/pauseButton; wait 1; tap GameWindow/GameUI/pauseMenu/menuButton; wait 2", data));
 		SavedGame g = Saved(data)[0];
-		Assert.Equal(new[] { 25, 4 }, new[] { g.progress, g.time });
+		Assert.Equal(new[] { 25, 9 }, new[] { g.progress, g.time });
 		var b = Screens(PlayerSession.Run("wait 1; tap 300,400; wait 3; tap GameWindow/GameUI/helpersButton; wait 0.5; screen", data));
 		Assert.Equal(PlayerSession.Shown(a[1], piece), PlayerSession.Shown(b[1], piece));
 		Assert.Equal("1/4", Text(b[1], timer + "piecesText"));
 		Assert.InRange(int.Parse(Text(b[1], timer + "text").Replace(":", "")), g.time + 1, g.time + 3);
-		foreach (int i in new[] { 0, 2, 3 })
-			Assert.Equal(PlayerSession.Shown(a[1], "GameWindow/horizontalPanel/panel/swipebox/" + i), PlayerSession.Shown(b[1], "GameWindow/horizontalPanel/panel/swipebox/" + i));
+		// The loose pieces are back on the tray, which shuffles them each time it opens.
+		foreach (int i in new[] { 1, 2, 3 })
+			Assert.NotNull(PlayerSession.Shown(b[1], tray + i));
 		Assert.Null(PlayerSession.Shown(b[1], Bottom + "startGameButton"));
 	}
 

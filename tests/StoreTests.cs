@@ -210,13 +210,26 @@ public class StoreTests
 		GKResources.Load("store-missing", "/nonexistent/store.txt", GKResources.Type.Text).OnError(e => missing = e).OnComplete(() => completed = true).Start();
 		GKResources.Load("store-missing", "/nonexistent/store.txt", GKResources.Type.Text).OnError(e => again = e).Start();
 		Assert.Equal(new[] { "File not found!", "File not found!" }, new[] { missing, again });
+		// One with no error callback hears nothing either.
+		GKResources.Load("store-missing", "/nonexistent/store.txt", GKResources.Type.Text).OnComplete((string t) => completed = true).Start();
 
 		string id = "store-down-" + Guid.NewGuid().ToString("N");
-		var loader = GKResources.Load(id, () => "http://127.0.0.1:9/none.zip", GKResources.Type.Zip).OnError(e => down = e).OnComplete((string p) => completed = true).Start();
+		var loader = GKResources.Load(id, () => "http://127.0.0.1:9/none.zip", GKResources.Type.Zip).RestartOnReachable.OnError(e => down = e).OnComplete((string p) => completed = true).Start();
 		for (int i = 0; i < 600 && down == null; i++) { InProcessEngine.Frames(1); Thread.Sleep(5); }
 		Assert.NotNull(down);
 		Assert.False(completed || loader.isLoading);
 		Assert.Null(GKResources.GetCachedPath(id + ".zip"));
+		// When the network comes back, the failed load is tried again.
+		down = null;
+		GKBindingManager.instance.ReachabilityChangedNotification("yes");
+		for (int i = 0; i < 600 && down == null; i++) { InProcessEngine.Frames(1); Thread.Sleep(5); }
+		Assert.NotNull(down);
+	}
+
+	[Fact]
+	public void PathsAreEscapedByteByByteInUtf8()
+	{
+		Assert.Equal("/data/a%20b%23/%c3%a9%d0%b6.jpg", GKResources.EscapePath("/data/a b#/\u00e9\u0436.jpg"));
 	}
 
 	[Fact]
