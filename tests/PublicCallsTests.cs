@@ -58,6 +58,8 @@ public class PublicCallsTests
 	[Fact]
 	public void GzipRoundTripsRawDeflate()
 	{
+		// GKBinding keeps the host's paths from its first use, so the engine starts first.
+		InProcessEngine.Start();
 		byte[] data = Encoding.UTF8.GetBytes(string.Concat(System.Linq.Enumerable.Repeat("puzzle piece ", 400)));
 		byte[] packed = GKBinding.Gzip(data);
 		Assert.True(packed.Length < data.Length / 10);
