@@ -57,7 +57,7 @@ public class CollectionWindow : GKWindow {
 		swipebox.SetPosition(0f, swipebox.transform.localPosition.y);
 		title.text = collection.title;
 		description.text = collection.description;
-		cover = collection.CreateCover((GKBase)coverWrapper, -1, null);
+		cover = collection.CreateCover(coverWrapper, -1, null);
 		cover.transform.localPosition = new Vector3(0f, 0f, -0.01f);
 		cover.transform.localScale = new Vector3(0.79f, 0.81f, 1f);
 		
@@ -84,7 +84,7 @@ public class CollectionWindow : GKWindow {
 	}
 	
 	public override void Exit () {
-		AdsPlugins.ShowBanner(7, false);
+		AdsPlugins.ShowBanner(AdsPlugins.BOTTOM_CENTER, false);
 		GameKit.DestroyChildren(swipebox);
 		Destroy(cover.gameObject);
 		collection.UnloadPreviews();

@@ -73,7 +73,7 @@ public class GKResolutionManager : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Forces a new layout search for the given screen size on the next Initialize.
+	/// Forces a new layout search for the given screen size.
 	/// </summary>
 	public static void UpdateResolution(int width, int height)
 	{
@@ -89,8 +89,8 @@ public class GKResolutionManager : MonoBehaviour
 		currentResolution = resolutions[_resolution];
 
 		// Layout sizes are in pixels and become world units at 100 pixels per unit.
-		width = currentResolution.width / (float)100.0;
-		height = currentResolution.height / (float)100.0;
+		width = currentResolution.width / 100f;
+		height = currentResolution.height / 100f;
 		isRetina = currentResolution.isRetina;
 		if (screenWidth == 0)
 		{
@@ -101,10 +101,10 @@ public class GKResolutionManager : MonoBehaviour
 		if (!Application.isEditor || Application.isPlaying)
 		{
 			// Letterbox to keep the layout aspect: for a 1024x768 layout on a 1280x720 screen,
-			// rHeight is 0.75, giving a centred viewport 960 pixels wide.
-			float rHeight = Mathf.Min(1, (float)screenHeight * (float)currentResolution.width / (currentResolution.height * screenWidth));
-			float rWidth = Mathf.Min(1, (float)screenWidth * (float)currentResolution.height / (currentResolution.width * screenHeight));
-			r = new Rect(Mathf.Round(screenWidth * (1 - rHeight) / 2) / screenWidth, Mathf.Round(screenHeight * (1 - rWidth) / 2) / screenHeight, Mathf.Round(rHeight * screenWidth) / screenWidth, Mathf.Round(rWidth * screenHeight) / screenHeight);
+			// viewWidth is 0.75, giving a centred viewport 960 pixels wide.
+			float viewWidth = Mathf.Min(1, (float)screenHeight * (float)currentResolution.width / (currentResolution.height * screenWidth));
+			float viewHeight = Mathf.Min(1, (float)screenWidth * (float)currentResolution.height / (currentResolution.width * screenHeight));
+			r = new Rect(Mathf.Round(screenWidth * (1 - viewWidth) / 2) / screenWidth, Mathf.Round(screenHeight * (1 - viewHeight) / 2) / screenHeight, Mathf.Round(viewWidth * screenWidth) / screenWidth, Mathf.Round(viewHeight * screenHeight) / screenHeight);
 		}
 		else
 		{
@@ -141,15 +141,15 @@ public class GKResolutionManager : MonoBehaviour
 			int platform = -1;
 			switch (Application.platform)
 			{
-				case RuntimePlatform.IPhonePlayer: platform = 1; break;
-				case RuntimePlatform.Android: platform = 2; break;
-				case RuntimePlatform.OSXPlayer:	platform = 4; break;
-				case RuntimePlatform.WindowsPlayer:	platform = 8; break;
-				case RuntimePlatform.FlashPlayer:	platform = 32; break;
-				case RuntimePlatform.NaCl: platform = 64; break;
+				case RuntimePlatform.IPhonePlayer: platform = (int)GKResolution.Platform.iOS; break;
+				case RuntimePlatform.Android: platform = (int)GKResolution.Platform.Android; break;
+				case RuntimePlatform.OSXPlayer:	platform = (int)GKResolution.Platform.OSX; break;
+				case RuntimePlatform.WindowsPlayer:	platform = (int)GKResolution.Platform.Windows; break;
+				case RuntimePlatform.FlashPlayer:	platform = (int)GKResolution.Platform.FlashPlayer; break;
+				case RuntimePlatform.NaCl: platform = (int)GKResolution.Platform.GoogleNative; break;
 				case RuntimePlatform.OSXWebPlayer: 
 				case RuntimePlatform.WindowsWebPlayer:
-					platform=16;
+					platform=(int)GKResolution.Platform.WebPlayer;
 					break;
 			}
 			if (screenWidth == 0)
@@ -244,7 +244,7 @@ public class GKResolutionManager : MonoBehaviour
 		Application.targetFrameRate = quality == Quality.Low ? 30 : 60;
 		// Without a reported DPI, screen width over 7.75 is used, then divided by 100 to suit the
 		// world scale.
-		dpi = (Screen.dpi == 0 ? screenWidth / (float)7.75 : Screen.dpi) / 100;
+		dpi = (Screen.dpi == 0 ? screenWidth / 7.75f : Screen.dpi) / 100;
 		isiOs = Application.platform == RuntimePlatform.IPhonePlayer;
 		// Any iOS screen side under 700 pixels counts as iPhone.
 		isiPhone = isiOs && (screenWidth < 700 || screenHeight < 700);

@@ -123,8 +123,7 @@ public class GameEnd : MonoBehaviour {
         gameObject.SetActive(true);
         nextImageCollection = null;
         // The next-puzzle tile shows only when the finished image's collection is known, has a
-        // positive id and holds at least imageIndex + 1 images. The extra condition in Show leaves
-        // the last index able to pass, so the tile's index can be one past it.
+        // positive id and holds at least imageIndex + 1 images.
         bool showNextPuzzle = Main.collections != null
             && Main.collections.TryGetValue(GameWindow.instance.savedGame.imageNid, out nextImageCollection)
             && nextImageCollection.id > 0
@@ -188,13 +187,13 @@ public class GameEnd : MonoBehaviour {
         twitterButton.gameObject.SetActive(false);
         emailButton.gameObject.SetActive(false);
 
-        // usedHelpers is a bit mask. Bits 1, 2, 4, 16 and 32 map to these icons, and bit 8 is not
-        // shown. Unused helpers are dimmed to 25% opacity.
-        iconARA.alpha = (Jigsaw.instance.usedHelpers & 1) != 0 ? 1 : 0.25f;
-        iconAR.alpha = (Jigsaw.instance.usedHelpers & 2) != 0 ? 1 : 0.25f;
-        iconE.alpha = (Jigsaw.instance.usedHelpers & 4) != 0 ? 1 : 0.25f;
-        iconM.alpha = (Jigsaw.instance.usedHelpers & 16) != 0 ? 1 : 0.25f;
-        iconP.alpha = (Jigsaw.instance.usedHelpers & 32) != 0 ? 1 : 0.25f;
+        // usedHelpers is a bit mask of GamePrefs.Helpers; all but Magnet map to these icons.
+        // Unused helpers are dimmed to 25% opacity.
+        iconARA.alpha = (Jigsaw.instance.usedHelpers & (int)GamePrefs.Helpers.AutoRotateAll) != 0 ? 1 : 0.25f;
+        iconAR.alpha = (Jigsaw.instance.usedHelpers & (int)GamePrefs.Helpers.AutoRotate) != 0 ? 1 : 0.25f;
+        iconE.alpha = (Jigsaw.instance.usedHelpers & (int)GamePrefs.Helpers.Edges) != 0 ? 1 : 0.25f;
+        iconM.alpha = (Jigsaw.instance.usedHelpers & (int)GamePrefs.Helpers.Mask) != 0 ? 1 : 0.25f;
+        iconP.alpha = (Jigsaw.instance.usedHelpers & (int)GamePrefs.Helpers.Preview) != 0 ? 1 : 0.25f;
 
         // Touches stay off until the buttons have slid in, so nothing is tapped mid-animation.
         GKTouchManager.DisableAllTouches();
@@ -222,14 +221,14 @@ public class GameEnd : MonoBehaviour {
         Main.instance.endgameMusic.Stop();
         GameRefs.instance.musicPlayer.Play(true);
         if (Main.statusBarVisible) {
-            GKBinding.SetStatusBarHidden(false, 1);
+            GKBinding.SetStatusBarHidden(false, GKBinding.Animation.Slide);
         }
-        AdsPlugins.ShowBanner(7, false);
+        AdsPlugins.ShowBanner(AdsPlugins.BOTTOM_CENTER, false);
     }
 
     private void HideButtons(Action onComplete = null) {
         if (Main.statusBarVisible) {
-            GKBinding.SetStatusBarHidden(true, 1);
+            GKBinding.SetStatusBarHidden(true, GKBinding.Animation.Slide);
         }
         stamp.Move(0.2f).ToY(4 * Main.scale).Start();
         nextPuzzle.Move(0.2f).ToX(6 * Main.scale).Start();
@@ -241,7 +240,7 @@ public class GameEnd : MonoBehaviour {
 
     private void ShowButtons(Action onComplete = null) {
         if (Main.statusBarVisible) {
-            GKBinding.SetStatusBarHidden(false, 1);
+            GKBinding.SetStatusBarHidden(false, GKBinding.Animation.Slide);
         }
         stamp.Move(0.2f).ToY(0).Start();
         nextPuzzle.Move(0.2f).ToX(0).Start();

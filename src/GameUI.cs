@@ -211,8 +211,7 @@ public class GameUI : MonoBehaviour {
 			if (state != 1)
 				return;
 			
-			// Sets bit 1 of usedHelpers.
-			Jigsaw.instance.usedHelpers |= 1;
+			Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.AutoRotateAll;
 			
 			GKTouchManager.DisableAllTouches();
 			
@@ -514,7 +513,7 @@ public class GameUI : MonoBehaviour {
 			}
 		};
 		
-		System.Action hideButtonsCoroutine = () => {
+		System.Action hideHelpersAndTimer = () => {
 			hideHelpers();
 			jigsaw.timer.isVisible = false;
 		};
@@ -528,8 +527,8 @@ public class GameUI : MonoBehaviour {
 		// A zero delay hides at once and also hides the timer; otherwise a tagged delay is used so
 		// it can be cancelled.
 		if (delay == 0)
-			hideButtonsCoroutine();
+			hideHelpersAndTimer();
 		else 
-			this.Delay(delay, hideButtonsCoroutine).Tags("jigsaw-game", "hide-helpers-delay").Start();
+			this.Delay(delay, hideHelpersAndTimer).Tags("jigsaw-game", "hide-helpers-delay").Start();
 	}
 }

@@ -4,7 +4,7 @@ using System;
 public class JigsawRandomizePieces {
 	public JigsawRandomizePieces(Jigsaw jigsaw) {
 		if (GamePrefs.autorotateAllHelper) {
-			Jigsaw.instance.usedHelpers |= 1;
+			Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.AutoRotateAll;
 		}
 
 		// Pad the board area by 64 units (32 per side) so pieces are never placed right against

@@ -45,7 +45,7 @@ public class Main : MonoBehaviour
 		Bundle.Init(Application.persistentDataPath, out collections, out bundles, out defaultBundle);
 		
 		statusBarVisible = GKResolutionManager.isiPad;
-		GKBinding.SetStatusBarHidden(!statusBarVisible, 1);
+		GKBinding.SetStatusBarHidden(!statusBarVisible, GKBinding.Animation.Slide);
 		
 		GKBinding.SetWindowTitle(Ela.appNode["display_name"]);
 		GKResolutionManager.Init();
@@ -155,7 +155,7 @@ public class Main : MonoBehaviour
 		{
 			AdsPlugins.LoadFullscreen("launch");
 			AdsPlugins.ShowFullscreen();
-			AdsPlugins.ShowBanner(7, false);
+			AdsPlugins.ShowBanner(AdsPlugins.BOTTOM_CENTER, false);
 		}).Start();
 		
 		// local notifications
