@@ -545,7 +545,7 @@ public class Jigsaw : MonoBehaviour
 			var pd=new PieceData();
 			pd.index=piece.index;
 			// Positions are stored as integers in thousandths and angles in tenths of a degree.
-			// For example, x = 1.2345 is saved as 1235 and restored as 1.235.
+			// For example, x = 1.2346 is saved as 1235 and restored as 1.235.
 			pd.x=Mathf.RoundToInt(piece.position.x*1000);
 			pd.y=Mathf.RoundToInt(piece.position.y*1000);
 			pd.angle=Mathf.RoundToInt(piece.angle*10);
@@ -555,7 +555,7 @@ public class Jigsaw : MonoBehaviour
 			if(piece.placed)
 				placedPieces++;
 		}
-		// An extra trailing record with index -2 carries the helper count in x. Load reads any
+		// An extra trailing record with index -2 carries usedHelpers in x. Load reads any
 		// records past the piece count and only accepts this marker, so the array is always one
 		// longer than the piece list.
 		gd.pieces[pieces.Length]=new PieceData { index=-2,  x=usedHelpers };
@@ -638,14 +638,14 @@ public class Jigsaw : MonoBehaviour
 	
 	public int UpdatePiecesLeft() {
 		Array.Clear(alreadySorted,0,pieces.Length);
-		int connectedPieces=0;
+		int placedPieces=0;
 		foreach(var piece in pieces) {
-			if(piece.placed) connectedPieces++;
+			if(piece.placed) placedPieces++;
 		}
 		// Integer division rounds down, so 99 of 100 placed gives 99, and 100% needs every piece
 		// placed. An empty piece array would divide by zero.
-		var percent=100*connectedPieces/pieces.Length;
-		timer.piecesLeft=pieces.Length-connectedPieces;
+		var percent=100*placedPieces/pieces.Length;
+		timer.piecesLeft=pieces.Length-placedPieces;
 		return percent;
 	}
 	
@@ -696,7 +696,7 @@ public class Jigsaw : MonoBehaviour
 	}
 	
 	public void Completed(bool fast=false, GameData gameData=null) {
-		if((int)panelType!=(int)PanelType.None && panel!=null) panel.Hide();
+		if(panelType!=PanelType.None && panel!=null) panel.Hide();
 
 		previewMask=false;
 		previewImage=false;

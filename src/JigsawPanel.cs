@@ -193,9 +193,8 @@ public class JigsawPanel: MonoBehaviour {
 			isAbovePanel = false;
 			foreach (JigsawTouchManager.JigsawTouchInfo t in Jigsaw.instance.touchManager.jigsawTouches) {
 				if (t.piece != null && t.piece.connectedPieces.Count == 1 && !t.piece.onPanel && t.piece.isAbovePanel) {
-					Piece p = t.piece;
 					// make piece below
-					t.piece.renderer.sharedMaterial = p.material;
+					t.piece.renderer.sharedMaterial = t.piece.material;
 					t.piece.isAbovePanel = false;
 				}
 			}
@@ -327,9 +326,9 @@ public class JigsawPanel: MonoBehaviour {
 		piece.onPanel = true;
 		piece.tr.parent = swipebox.transform;
 		piece.tr.position = pos;
-		float maxSizeScale = Mathf.Max(piece.pieceMesh.bounds.size.x, piece.pieceMesh.bounds.size.y);
+		float maxSize = Mathf.Max(piece.pieceMesh.bounds.size.x, piece.pieceMesh.bounds.size.y);
 		// Fits the larger mesh side into 0.84 units. Example: a 1.2-unit-wide piece scales by 0.7.
-		piece.panelScale = new Vector3(0.84f / maxSizeScale, 0.84f / maxSizeScale, 1);
+		piece.panelScale = new Vector3(0.84f / maxSize, 0.84f / maxSize, 1);
 		GKTweenExtension.Scale(piece, 0.2f, 0).To(piece.panelScale).Tags("jigsaw-game").OnComplete(delegate() { piece.collider.enabled = true; }).Start();
 		// Snaps onto the tray axis; z -0.001 keeps it just in front of the tray.
 		if (panelType == Jigsaw.PanelType.Horizontal) piece.tr.localPosition = new Vector3(piece.tr.localPosition.x, 0, -0.001f);
@@ -402,7 +401,7 @@ public class JigsawPanel: MonoBehaviour {
 				p.tr.localPosition = new Vector3(pos, 0, -0.001f);
 				pos --;
 			}
-			// The same limit as AdjustPieces, with the resolution offset worked out inline.
+			// Like the limit in AdjustPieces, but with its own resolution offset worked out inline.
 			swipebox.maximumPosition = new Vector3(Mathf.Max(-pos - 9.65f - (GKResolutionManager.height < 7 ? (GKResolutionManager.width > 11 ? 3.1f : 1.1f) : 0), swipebox.minimumPosition.x), 0, 0);
 		}
 		else {
@@ -430,15 +429,15 @@ public class JigsawPanel: MonoBehaviour {
 		savedZoom = jigsaw.touchManager.zoom.current;
 		// The board is zoomed to fit a mask 934 units wide. Example: with mask width 1868 the zoom
 		// is 0.5.
-		float blurSizeScale = (934f / Jigsaw.instance.mask.width);
-		jigsaw.touchManager.zoomLowLimit = blurSizeScale;
-		jigsaw.touchManager.zoom.current = new Vector2(blurSizeScale, blurSizeScale);
-		jigsaw.touchManager.zoom.SetTarget(new Vector2(blurSizeScale, blurSizeScale));
+		float fitZoom = 934f / Jigsaw.instance.mask.width;
+		jigsaw.touchManager.zoomLowLimit = fitZoom;
+		jigsaw.touchManager.zoom.current = new Vector2(fitZoom, fitZoom);
+		jigsaw.touchManager.zoom.SetTarget(new Vector2(fitZoom, fitZoom));
 		jigsaw.touchManager.scrollBoard.current = Vector2.zero;
 		jigsaw.touchManager.scrollBoard.SetTarget(Vector2.zero);
 		GameWindow.instance.gameUI.UpdateZoomControl();
 
-		GKTweenExtension.Scale(jigsaw, 0.25f, 0).To(blurSizeScale, blurSizeScale).Tags("jigsaw-game").Start();
+		GKTweenExtension.Scale(jigsaw, 0.25f, 0).To(fitZoom, fitZoom).Tags("jigsaw-game").Start();
 		GKTweenExtension.Move(jigsaw.board, 0.25f, 0).To(0, 0).Start();
 		GKTweenExtension.Move(jigsaw, 0.25f, 0).To(0, 0).Tags("jigsaw-game").Start();
 		GKSounds.PlaySound("panel-open");
@@ -452,8 +451,8 @@ public class JigsawPanel: MonoBehaviour {
 				if (p.position.x < jigsaw.bounds.xMin || p.position.x > jigsaw.bounds.xMax || p.position.y < jigsaw.bounds.yMin || p.position.y > jigsaw.bounds.yMax) {
 					p.onPanel = true;
 					p.tr.parent = swipebox.transform;
-					float maxScale = Mathf.Max(p.pieceMesh.bounds.size.x, p.pieceMesh.bounds.size.y);
-					p.panelScale = new Vector3(0.84f / maxScale, 0.84f / maxScale, 1);
+					float maxSize = Mathf.Max(p.pieceMesh.bounds.size.x, p.pieceMesh.bounds.size.y);
+					p.panelScale = new Vector3(0.84f / maxSize, 0.84f / maxSize, 1);
 					p.tr.localScale = p.panelScale;
 					p.shadow.renderer.enabled = false;
 					pieces.Add(p);

@@ -71,11 +71,9 @@ public class JigsawTimer: MonoBehaviour {
 		
 		if (prevTime != currTime) {
 			prevTime = currTime;
-			var minutes = (int)(currTime / 60);
+			var minutes = currTime / 60;
 			var seconds = currTime % 60;
-			var result = string.Format("{0:00}:{1:00}", minutes, seconds);
-			
-			text.text = result;
+			text.text = string.Format("{0:00}:{1:00}", minutes, seconds);
 		}
 	}
 	

@@ -29,7 +29,7 @@ public class JigsawTouchManager : GKTouchManager
         /// </summary>
         public JigsawTouchInfo pairTouch = null;
         /// <summary>
-        /// Only ever set here and never read in this class.
+        /// Never set or read.
         /// </summary>
         public float downTime;
         /// <summary>
@@ -918,7 +918,7 @@ public class JigsawTouchManager : GKTouchManager
         CheckEdgesHelper();
         // The resting depth sits just in front of zero and scales with piece count, matching the
         // connect depth in TryConnections.
-        newPos.z = -0.00001f * Jigsaw.instance.pieces.Length;
+        newPos.z = -Jigsaw.PIECES_SORT_STEP * Jigsaw.instance.pieces.Length;
 
         GKTween.Stop("move-z-" + piece.mainPiece.index);
         // Position is lerped while the angle comes from piece.angle on each update, so a rotation
@@ -1092,7 +1092,7 @@ public class JigsawTouchManager : GKTouchManager
                     continue;
                 }
                 
-                Vector3 connectPos = piece2.GetPieceConnectPosition(piece1, -0.00001f * Jigsaw.instance.pieces.Length);
+                Vector3 connectPos = piece2.GetPieceConnectPosition(piece1, -Jigsaw.PIECES_SORT_STEP * Jigsaw.instance.pieces.Length);
                 
                 // A rotate drop ignores the angle test, so a double-tap release can snap a
                 // misaligned piece. Its angle is then tweened to the neighbour's.
@@ -1148,7 +1148,7 @@ public class JigsawTouchManager : GKTouchManager
                 Piece[] pcs = piece.connectedPieces.ToArray();
                 
                 bool wasPlaced = piece.placed;
-                int lc = piece.connectedPieces.Count;
+                int groupSize = piece.connectedPieces.Count;
                 
                 piece.ConnectTo(p);
                 
@@ -1156,8 +1156,8 @@ public class JigsawTouchManager : GKTouchManager
                 // added to the daily and total counts.
                 if(!wasPlaced && piece.placed)
                 {
-                    GamePrefs.todayPieces += lc;
-                    GamePrefs.totalPieces += lc;
+                    GamePrefs.todayPieces += groupSize;
+                    GamePrefs.totalPieces += groupSize;
                 }
                 
                 foreach(Piece p2 in pcs)
@@ -1186,23 +1186,23 @@ public class JigsawTouchManager : GKTouchManager
             // own bit.
             if(GamePrefs.autorotateHelper)
             {
-                Jigsaw.instance.usedHelpers |= 2;
+                Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.AutoRotate;
             }
             if(GamePrefs.edgesHelper)
             {
-                Jigsaw.instance.usedHelpers |= 4;
+                Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.Edges;
             }
             if(GamePrefs.magnetHelper)
             {
-                Jigsaw.instance.usedHelpers |= 8;
+                Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.Magnet;
             }
             if(GamePrefs.maskHelper)
             {
-                Jigsaw.instance.usedHelpers |= 16;
+                Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.Mask;
             }
             if(GamePrefs.previewHelper)
             {
-                Jigsaw.instance.usedHelpers |= 32;
+                Jigsaw.instance.usedHelpers |= (int)GamePrefs.Helpers.Preview;
             }
         }))
         {
@@ -1246,19 +1246,19 @@ public class JigsawTouchManager : GKTouchManager
     {
         if(edgesDisabled || !GamePrefs.edgesHelper) return;
 
-        bool t = true;
+        bool allEdgesPlaced = true;
         foreach(Piece p in Jigsaw.instance.pieces)
         {
             if(p.isEdge)
             {
                 if(p.onPanel || !p.placed)
                 {
-                    t = false;
+                    allEdgesPlaced = false;
                     break;
                 }
             }
         }
-        if(t)
+        if(allEdgesPlaced)
         {
             // Input stays off while the panel switches and non-edge board pieces show one by one.
             DisableAllTouches();

@@ -113,8 +113,8 @@ public class Piece : MonoBehaviour
             }
             pieceMesh.colors32 = colors;
             // Fully transparent pieces and their shadows are hidden rather than drawn at alpha 0.
-            renderer.enabled = (_opacity == 0) ? false : true;
-            shadow.renderer.enabled = (_opacity == 0) ? false : true;
+            renderer.enabled = _opacity != 0;
+            shadow.renderer.enabled = _opacity != 0;
             if (sliceMesh != null)
             {
                 Color32[] sliceColors = sliceMesh.colors32;
@@ -266,7 +266,7 @@ public class Piece : MonoBehaviour
         {
             // Shadow sits just behind the deepest piece layer; if that lands within 0.00001 it is
             // pushed to 0.01.
-            var sz = -0.00001f * Jigsaw.instance.pieces.Length - z;
+            var sz = -Jigsaw.PIECES_SORT_STEP * Jigsaw.instance.pieces.Length - z;
 
             shadow.localPosition = new Vector3(0, 0, sz < 0.00001f? 0.01f : sz);
             shadow.renderer.enabled = true;
@@ -383,12 +383,11 @@ public class Piece : MonoBehaviour
             return;
         }
 
-        Color32 shinColor = new Color32(0, 0, 0, 0);
-        Color32[] shinColors = new[] { shinColor, shinColor, shinColor, shinColor };
+        Color32 shineColor = new Color32(0, 0, 0, 0);
+        Color32[] shineColors = new[] { shineColor, shineColor, shineColor, shineColor };
 
         var go = new GameObject("shine");
-        // Layer 8 is used for the shine object.
-        go.layer = 8;
+        go.layer = Jigsaw.PIECE_LAYER;
         var tr = go.transform;
         tr.parent = transform;
         tr.localPosition = new Vector3(0, 0, -0.000001f);
@@ -401,23 +400,23 @@ public class Piece : MonoBehaviour
         mesh.uv = pieceMesh.uv1;
         mesh.uv1 = pieceMesh.uv;
         mesh.triangles = pieceMesh.triangles;
-        mesh.colors32 = shinColors;
+        mesh.colors32 = shineColors;
         mesh.RecalculateBounds();
 
         go.AddComponent<MeshFilter>().sharedMesh = mesh;
         go.AddComponent<MeshRenderer>().sharedMaterial = shineMaterial;
 
-        // Red ramps from 0.1 to 0.9 over 0.25 s after 0.5 s delay; the mesh and object are
+        // Red ramps from 0.1 to 0.9 over 0.5 s after a 0.25 s delay; the mesh and object are
         // destroyed when it ends.
         GKTween.Value(0.5f, 0.25f)
             .From(0.1f).To(0.9f).Target(transform).Ease(GKTween.Ease.linear)
             .Tags("jigsaw-game")
             .OnUpdate(f => {
-                for (int i = 0; i < shinColors.Length; i++)
+                for (int i = 0; i < shineColors.Length; i++)
                 {
-                    shinColors[i].r = (byte) (f * 255);
+                    shineColors[i].r = (byte) (f * 255);
                 }
-                mesh.colors32 = shinColors;
+                mesh.colors32 = shineColors;
             })
             .OnFinal(() => {
                 Destroy(mesh);
