@@ -76,11 +76,11 @@ public class GKBase:MonoBehaviour {
 
     public bool PointOpaque(RaycastHit hit) {
         var box = hit.collider as BoxCollider;
-		var boxTransforms = box.transform.InverseTransformPoint(hit.point);
+		var localPoint = box.transform.InverseTransformPoint(hit.point);
 		// Converts a hit into box-relative coordinates with the top edge at r = 0, so the box
 		// centre gives 0.5, 0.5.
-		var c = 0.5f + (-box.center.x + boxTransforms.x)/box.size.x;
-		var r = 0.5f + ( box.center.y - boxTransforms.y)/box.size.y;
+		var c = 0.5f + (-box.center.x + localPoint.x)/box.size.x;
+		var r = 0.5f + ( box.center.y - localPoint.y)/box.size.y;
 		return PointOpaque(c, r);
     }
 	

@@ -68,9 +68,7 @@ public static class GKBinding {
 	public static string ReadFile(string path) {
 		if (path.IndexOf(streamingAssetsPath) == 0) {
 			var assetPath = path.Substring(streamingAssetsPath.Length).TrimStart('/');
-			var ret = _plugin.Call<string>("ReadFile", assetPath);
-
-			return ret;
+			return _plugin.Call<string>("ReadFile", assetPath);
 		}
 		return File.ReadAllText(path.Replace('|', '_'));
 	}
@@ -78,9 +76,7 @@ public static class GKBinding {
 	public static byte[] ReadFileBytes(string path) {
 		if (path.IndexOf(streamingAssetsPath) == 0) {
 			var assetPath = path.Substring(streamingAssetsPath.Length).TrimStart('/');
-			var ret = _plugin.Call<byte[]>("ReadFileBytes", assetPath);
-
-			return ret;
+			return _plugin.Call<byte[]>("ReadFileBytes", assetPath);
 		}
 		return File.ReadAllBytes(path.Replace('|', '_'));
 	}

@@ -195,8 +195,6 @@ public class GKSwipeBox : GKBox
         // touch during easing does not jump.
         dragStartPosition = targetPosition;
         ready4dragging = true;
-
-        return;
     }
 
     public override void OnFingerOut(int fingerId)

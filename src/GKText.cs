@@ -211,7 +211,7 @@ public class GKText : GKBase
         bool[] lines = new bool[_text.Length];
         float[] charWidths = new float[_text.Length];
         float[] lineWidths = new float[_text.Length + 1];
-        int wordsCount = 0;
+        int lineCount = 0;
         
         int drawedChars = 0;
         float lineWidth = 0;
@@ -285,7 +285,7 @@ public class GKText : GKBase
                             resultWidth = lineWidth;
                         
                         lines[i] = true;
-                        lineWidths[wordsCount++] = lineWidth;
+                        lineWidths[lineCount++] = lineWidth;
                         
                         lastSpace = -1;
                         // The char's own width is added below, as for every char.
@@ -307,7 +307,7 @@ public class GKText : GKBase
                             resultWidth = lastSpaceWidth;
                         
                         lines[lastSpace] = true;
-                        lineWidths[wordsCount++] = lastSpaceWidth;
+                        lineWidths[lineCount++] = lastSpaceWidth;
                         
                         lastSpace = -1;
                         // Keeps only the last word's width: the line minus the text before the
@@ -336,7 +336,7 @@ public class GKText : GKBase
                 
                 lines[i] = true;
                 lastSpace = -1;
-                lineWidths[wordsCount++] = lineWidth;
+                lineWidths[lineCount++] = lineWidth;
                 lineWidth = 0;
             }
             
@@ -353,7 +353,7 @@ public class GKText : GKBase
                 resultWidth = lastSpaceWidth;
             
             lines[lastSpace] = true;
-            lineWidths[wordsCount++] = lastSpaceWidth;
+            lineWidths[lineCount++] = lastSpaceWidth;
             
             lastSpace = -1;
             lineWidth = lineWidth-lastSpaceWidth-wordspace;
@@ -365,7 +365,7 @@ public class GKText : GKBase
         if(resultWidth < lineWidth)
             resultWidth = lineWidth;
         
-        lineWidths[wordsCount++] = lineWidth;
+        lineWidths[lineCount++] = lineWidth;
         
         // Text made only of spaces, colour codes or missing glyphs clears the mesh.
         if(drawedChars == 0)
@@ -526,14 +526,14 @@ public class GKText : GKBase
                 
                 // Vertical gradient colour times the inline code tint per channel; alpha comes
                 // only from the gradient.
-                var topColor = new Color32((byte)(info.topColor.r*col.r/255), (byte)(info.topColor.g*col.g/255), (byte)(info.topColor.b*col.b/255), (byte)(info.topColor.a));
-                var bottomColor = new Color32((byte)(info.bottomColor.r*col.r/255), (byte)(info.bottomColor.g*col.g/255), (byte)(info.bottomColor.b*col.b/255), (byte)(info.bottomColor.a));
+                var topColor = new Color32((byte)(info.topColor.r*col.r/255), (byte)(info.topColor.g*col.g/255), (byte)(info.topColor.b*col.b/255), info.topColor.a);
+                var bottomColor = new Color32((byte)(info.bottomColor.r*col.r/255), (byte)(info.bottomColor.g*col.g/255), (byte)(info.bottomColor.b*col.b/255), info.bottomColor.a);
                 
                 var charpos = new Vector3(Mathf.RoundToInt(100*charPosition.x)/100f, Mathf.RoundToInt(100*charPosition.y)/100f, charPosition.z);
                 
                 // Start of this glyph's main quad; shadow and outline copies are offset from these
                 // vertices.
-                int reinterleaveTriangles = newVerticesCount;
+                int firstVertex = newVerticesCount;
 
                 uvs[newVerticesCount] = charInfo.uv0; //基于4个顶点的图片UV坐标
                 uvs[newVerticesCount+1] = charInfo.uv1;
@@ -562,10 +562,10 @@ public class GKText : GKBase
                     uvs[newVerticesCount+2] = charInfo.uv2;
                     uvs[newVerticesCount+3] = charInfo.uv3;
                     
-                    outputVertices[newVerticesCount] = outputVertices[reinterleaveTriangles]+bias;
-                    outputVertices[newVerticesCount+1] = outputVertices[reinterleaveTriangles+1]+bias;
-                    outputVertices[newVerticesCount+2] = outputVertices[reinterleaveTriangles+2]+bias;
-                    outputVertices[newVerticesCount+3] = outputVertices[reinterleaveTriangles+3]+bias;
+                    outputVertices[newVerticesCount] = outputVertices[firstVertex]+bias;
+                    outputVertices[newVerticesCount+1] = outputVertices[firstVertex+1]+bias;
+                    outputVertices[newVerticesCount+2] = outputVertices[firstVertex+2]+bias;
+                    outputVertices[newVerticesCount+3] = outputVertices[firstVertex+3]+bias;
                     
                     outputColors[newVerticesCount] = info.shadowColor;
                     outputColors[newVerticesCount+1] = info.shadowColor;
@@ -600,10 +600,10 @@ public class GKText : GKBase
                             uvs[newVerticesCount+2] = charInfo.uv2;
                             uvs[newVerticesCount+3] = charInfo.uv3;
                             
-                            outputVertices[newVerticesCount] = outputVertices[reinterleaveTriangles]+delta;
-                            outputVertices[newVerticesCount+1] = outputVertices[reinterleaveTriangles+1]+delta;
-                            outputVertices[newVerticesCount+2] = outputVertices[reinterleaveTriangles+2]+delta;
-                            outputVertices[newVerticesCount+3] = outputVertices[reinterleaveTriangles+3]+delta;
+                            outputVertices[newVerticesCount] = outputVertices[firstVertex]+delta;
+                            outputVertices[newVerticesCount+1] = outputVertices[firstVertex+1]+delta;
+                            outputVertices[newVerticesCount+2] = outputVertices[firstVertex+2]+delta;
+                            outputVertices[newVerticesCount+3] = outputVertices[firstVertex+3]+delta;
                             
                             outputColors[newVerticesCount] = info.outlineColor;
                             outputColors[newVerticesCount+1] = info.outlineColor;
@@ -622,13 +622,13 @@ public class GKText : GKBase
                         }
                 }
                 
-                trs[t++] = reinterleaveTriangles;
-                trs[t++] = reinterleaveTriangles+1;
-                trs[t++] = reinterleaveTriangles+2;
+                trs[t++] = firstVertex;
+                trs[t++] = firstVertex+1;
+                trs[t++] = firstVertex+2;
 
-                trs[t++] = reinterleaveTriangles+1;
-                trs[t++] = reinterleaveTriangles+3;
-                trs[t++] = reinterleaveTriangles+2;
+                trs[t++] = firstVertex+1;
+                trs[t++] = firstVertex+3;
+                trs[t++] = firstVertex+2;
                 
                 tris[p] = t;
             }
@@ -647,7 +647,6 @@ public class GKText : GKBase
         // vertex, including shadow and outline ones.
         _color = outputColors[0];
 
-        _colors = outputColors;
         for(int i = 0; i < _colors.Length; i++)
             _colors[i].a = (byte)(_color.a*_opacity);
 

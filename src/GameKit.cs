@@ -62,7 +62,7 @@ public static class GameKit
     {
         // The initializer sets the parent first, then zero local position and unit scale, so the
         // object sits on its parent's origin.
-        GKBase g = new GameObject(name)
+        return new GameObject(name)
         {
 			transform = {
 	            parent          = parent,
@@ -70,12 +70,11 @@ public static class GameKit
 	            localScale      = Vector3.one
 			}
         }.AddComponent<GKBase>();
-        return g;
     }
 
     public static GKSwipeBox CreateSwipebox(this Transform parent, string name = "new-swipebox")
     {
-        GKSwipeBox g = new GameObject(name)
+        return new GameObject(name)
         {
 			transform = {
 	            parent          = parent,
@@ -83,13 +82,12 @@ public static class GameKit
 	            localScale      = Vector3.one
 			}
         }.AddComponent<GKSwipeBox>();
-        return g;
     }
 
     public static GKText CreateText(this Transform parent, string name = "new-text", int layer = 0)
     {
         // Unlike CreateBase and CreateSwipebox, the text object is given the layer passed in.
-        GKText g = new GameObject(name)
+        return new GameObject(name)
         {
             layer = layer,
 			transform = {
@@ -98,7 +96,6 @@ public static class GameKit
 	            localScale      = Vector3.one
 			}
         }.AddComponent<GKText>();
-        return g;
     }
 
     /// <summary>
@@ -141,9 +138,9 @@ public static class GameKit
 	/// </summary>
 	public static GKObject CreateSprite(this GKObject gk, Texture2D texture)
 	{
-		Material matCopy	= new Material(Shader.Find("GameKit/Alpha Blended"));
-		matCopy.mainTexture = texture;
-		return gk.CreateSprite(matCopy, texture.width, texture.height);
+		Material material	= new Material(Shader.Find("GameKit/Alpha Blended"));
+		material.mainTexture = texture;
+		return gk.CreateSprite(material, texture.width, texture.height);
 	}
 	
 	/// <summary>
