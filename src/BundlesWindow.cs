@@ -86,33 +86,33 @@ public partial class BundlesWindow : GKWindow {
 		
 		// With no downloaded image collection there is nothing to pick, so the tap does nothing.
 		if (localCollections.Count < 1) return;
-		Collection pl = localCollections[UnityEngine.Random.Range(0, localCollections.Count)];
+		Collection collection = localCollections[UnityEngine.Random.Range(0, localCollections.Count)];
 		
 		int index;
 		
 		// For collection id -1 only files 1.jpg to 99.jpg that exist count, stored as zero-based
 		// indices, so 5.jpg becomes index 4.
-		if (pl.id == -1) {
+		if (collection.id == -1) {
 			List<int> localImages = new List<int>(100);
 			for (int i = 1; i < 100; i++) {
-				if (GKBinding.FileExists(pl.imagesPath + i + ".jpg")) localImages.Add(i-1);
+				if (GKBinding.FileExists(collection.imagesPath + i + ".jpg")) localImages.Add(i-1);
 			}
 			if (localImages.Count == 0) {
 				// When it is the only candidate and has no files, the loop below would never end,
 				// so the method returns instead.
 				if (localCollections.Count == 1) return;
-				while (pl.id == -1) pl = localCollections[UnityEngine.Random.Range(0, localCollections.Count)];
-				index = UnityEngine.Random.Range(0, pl.imagesCount);
+				while (collection.id == -1) collection = localCollections[UnityEngine.Random.Range(0, localCollections.Count)];
+				index = UnityEngine.Random.Range(0, collection.imagesCount);
 			}
 			else {
 				index = localImages[UnityEngine.Random.Range(0, localImages.Count)];
 			}
 		}
 		else {
-			index = UnityEngine.Random.Range(0, pl.imagesCount);
+			index = UnityEngine.Random.Range(0, collection.imagesCount);
 		}
 		
-		GameMisc.OnPreviewTap(this, pl, index, argumentCopy.Set(5, "blind"));
+		GameMisc.OnPreviewTap(this, collection, index, argumentCopy.Set(5, "blind"));
 	}
 	
 	void MyPhoto () {

@@ -172,12 +172,12 @@ public static class GameMisc {
 		var yk = 1f;
 		var ydif = 0f;
 		
-		if (GKResolutionManager.width == (float)12.8 && GKResolutionManager.height == (float)7.2) {
+		if (GKResolutionManager.width == 12.8f && GKResolutionManager.height == 7.2f) {
 			yk = 0.95f;
 			ydif = -0.1f;
 		}
 		
-		if (GKResolutionManager.width == (float)12.8) {
+		if (GKResolutionManager.width == 12.8f) {
 			dx = 1;
 		}
 		
@@ -329,15 +329,15 @@ public static class GameMisc {
 		
 		string url = null;
 		
-		int ind = text.LastIndexOf("http://");
+		int urlStart = text.LastIndexOf("http://");
 		
-		if (ind >= 0) {
-			var ie = text.IndexOfAny(new [] { ' ', '\r', '\n', '\t' }, ind);
+		if (urlStart >= 0) {
+			var urlEnd = text.IndexOfAny(new [] { ' ', '\r', '\n', '\t' }, urlStart);
 			
-			if (ie > 0) {
-				url = text.Substring(ind, ie - ind);
+			if (urlEnd > 0) {
+				url = text.Substring(urlStart, urlEnd - urlStart);
 			} else {
-				url = text.Substring(ind);
+				url = text.Substring(urlStart);
 			}
 			
 			text = text.Replace(url, string.Empty).TrimEnd(new [] { '\r', '\n' });

@@ -17,7 +17,7 @@ public class GamePrefs {
 	public static int todayPieces = 0;
 	public static int todaySeconds = 0;
 	public static int prevTodayPieces = 0;
-	public static int prevTodaySeconds = 0;
+	public static int prevTodayMinutes = 0;
 	public static int totalPieces = 0;
 	public static int totalSeconds = 0;
 	
@@ -299,8 +299,8 @@ public class GamePrefs {
        
 		var min = Mathf.RoundToInt(todaySeconds / 60f);
 		
-		if (min > 0 && min != prevTodaySeconds) {
-            prevTodaySeconds = min;
+		if (min > 0 && min != prevTodayMinutes) {
+            prevTodayMinutes = min;
         }
 	}
 	

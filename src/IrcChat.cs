@@ -26,8 +26,7 @@ public class IrcChat : MonoBehaviour {
 	bool enterPressed;
 	string userName {
 		get {
-			var val = PlayerPrefs.GetString("irc-username", string.Empty);
-			return val;
+			return PlayerPrefs.GetString("irc-username", string.Empty);
 		}
 		set {
 			PlayerPrefs.SetString("irc-username", value);

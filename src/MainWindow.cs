@@ -53,17 +53,17 @@ public class MainWindow : GKWindow
                 return;
             }
 
-            KeyValuePair<Collection, Int32> uiCi = GamePrefs.GetImageCollection();
-            KeyValuePair<Collection, Int32> shCi = GamePrefs.GetShapeCollection();
+            KeyValuePair<Collection, Int32> imageCi = GamePrefs.GetImageCollection();
+            KeyValuePair<Collection, Int32> shapeCi = GamePrefs.GetShapeCollection();
             // If the chosen image collection also has a shape at that index, the image's own
             // collection is used as the shape source too.
-            if (uiCi.Key.ShapeExists(uiCi.Value))
+            if (imageCi.Key.ShapeExists(imageCi.Value))
             {
-                shCi = uiCi;
+                shapeCi = imageCi;
             }
             // Collection indexes from prefs are zero-based while SavedGame takes them one-based,
             // hence the +1 on both.
-            SavedGame savedGame = new SavedGame(uiCi.Key, uiCi.Value + 1, shCi.Key, shCi.Value + 1, 0);
+            SavedGame savedGame = new SavedGame(imageCi.Key, imageCi.Value + 1, shapeCi.Key, shapeCi.Value + 1, 0);
             SwitchTo(GameRefs.instance.gameWindow, Switch.Fade, argumentCopy.Set(0, savedGame).Set(1, true));
         };
 
@@ -211,12 +211,12 @@ public class MainWindow : GKWindow
         foreach (SavedGame s in savedGames)
         {
             Collection ci = Main.collections[s.imageNid];
-            Collection ci2 = Main.collections[s.maskNid];
+            Collection maskCi = Main.collections[s.maskNid];
 
             GKBase o;
             if (ci.IsPortrait(s.imageIndex))
             {
-                o = ci.CreateOverlay(gamesSwipeBox, 275, 367, s.imageIndex, ci2, s.maskIndex, s, sg =>
+                o = ci.CreateOverlay(gamesSwipeBox, 275, 367, s.imageIndex, maskCi, s.maskIndex, s, sg =>
                 {
                     OnCoverTap((SavedGame)sg);
                 }, false, false);
@@ -232,7 +232,7 @@ public class MainWindow : GKWindow
             }
             else
             {
-                o = ci.CreateOverlay(gamesSwipeBox, 482, 359, s.imageIndex, ci2, s.maskIndex, s, sg =>
+                o = ci.CreateOverlay(gamesSwipeBox, 482, 359, s.imageIndex, maskCi, s.maskIndex, s, sg =>
                 {
                     OnCoverTap((SavedGame)sg);
                 }, false, false);
@@ -294,11 +294,11 @@ public class MainWindow : GKWindow
     void OnCoverTap(SavedGame s)
     {
         Collection ci = null;
-        Collection ci2 = null;
+        Collection maskCi = null;
         // Refuses to open when either collection is unknown, not downloaded, or has fewer images
         // than the saved index.
-        if (!Main.collections.TryGetValue(s.imageNid, out ci) || !Main.collections.TryGetValue(s.maskNid, out ci2) ||
-            ci.imagesCount < s.imageIndex || ci2.imagesCount < s.maskIndex || !ci.isDownloaded || !ci2.isDownloaded)
+        if (!Main.collections.TryGetValue(s.imageNid, out ci) || !Main.collections.TryGetValue(s.maskNid, out maskCi) ||
+            ci.imagesCount < s.imageIndex || maskCi.imagesCount < s.maskIndex || !ci.isDownloaded || !maskCi.isDownloaded)
         {
             GKSounds.PlaySound("failed");
             return;

@@ -100,7 +100,7 @@ public class ResolutionSpecificParams : MonoBehaviour
 
                 break;
             case 1280:
-                // Heights other than 720 and 768 share the last branch.
+                // Heights other than 720 and 768 share the last timer branch.
                 if (height == 720)
                 {
                     jigsawTimerHidePosition = 0.4f;
@@ -233,7 +233,7 @@ public class ResolutionSpecificParams : MonoBehaviour
 
                 break;
             case 2560:
-                // Uses the same hide positions as 2048, but bounds like 1440.
+                // The timer hides as on 2048 and the vertical bounds are those of 1440.
                 jigsawTimerHidePosition = 0.86f;
                 helpersPanelHidePosition = -1.94F;
 

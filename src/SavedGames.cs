@@ -6,7 +6,7 @@ using UnityEngine;
 
 /// <summary>
 /// One puzzle: image and shape are each given by a collection id and a 1-based index inside it.
-/// Times are in DateTime ticks.
+/// startedAt and finishedAt are DateTime ticks; time is in seconds.
 /// </summary>
 [Serializable]
 public class SavedGame
